@@ -1,0 +1,302 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.Data.Common;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+namespace Obbetec.Data.GarveDex
+{
+    /// <summary>
+    /// Data adapter that builds its insert, delete and update commands lazily from the select
+    /// command's active reader, and marks columns hidden or read-only after a fill.
+    /// </summary>
+    public class ObbetecDataAdapter: DbDataAdapter
+    {
+        private ObbetecCommandBuilder builder;
+
+        public ObbetecCommand SelectCommand
+        {
+            get
+            {
+                return (ObbetecCommand)base.SelectCommand;
+            }
+            set
+            {
+                // A new select command invalidates any builder made from the old one, so it is
+                // disposed and cleared before the swap.
+                IDisposable index = (IDisposable)this.builder;
+                if (index != null)
+                    index.Dispose();
+                this.builder = (ObbetecCommandBuilder)null;
+                base.SelectCommand = (DbCommand)value;
+            }
+        }
+
+        public ObbetecCommand DeleteCommand
+        {
+            get
+            {
+                return (ObbetecCommand)base.DeleteCommand;
+            }
+            set
+            {
+                base.DeleteCommand = (DbCommand)value;
+            }
+        }
+
+        public ObbetecCommand InsertCommand
+        {
+            get
+            {
+                return (ObbetecCommand)base.InsertCommand;
+            }
+            set
+            {
+                base.InsertCommand = (DbCommand)value;
+            }
+        }
+
+        public ObbetecDataAdapter(string selectCommandText, ObbetecConnection connection)
+        {
+            // If the select command cannot be set, the partly built adapter is disposed before the
+            // exception leaves the constructor.
+            bool flag = false;
+            try
+            {
+                this.SelectCommand = new ObbetecCommand(selectCommandText, connection);
+                flag = true;
+            }
+            finally
+            {
+                if (!flag)
+                    base.Dispose(true);
+            }
+        }
+
+        public ObbetecDataAdapter(string selectCommandText, string connectionString)
+        {
+            bool flag = false;
+            try
+            {
+                // The connection built here is owned by the command; disposing the adapter
+                // disposes the command.
+                ObbetecCommand command = new ObbetecCommand(selectCommandText, new ObbetecConnection(connectionString));
+                this.SelectCommand = command;
+                flag = true;
+            }
+            finally
+            {
+                if (!flag)
+                    base.Dispose(true);
+            }
+        }
+
+        public ObbetecDataAdapter(ObbetecCommand selectCommand)
+        {
+            bool flag = false;
+            try
+            {
+                this.SelectCommand = selectCommand;
+                flag = true;
+            }
+            finally
+            {
+                if (!flag)
+                    base.Dispose(true);
+            }
+        }
+
+        public ObbetecDataAdapter()
+        {
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    // The update command is not disposed here, only select, insert and delete.
+                    IDisposable selectCommand = (IDisposable)this.SelectCommand;
+                    if (selectCommand != null)
+                        selectCommand.Dispose();
+                    IDisposable insertCommand = (IDisposable)this.InsertCommand;
+                    if (insertCommand != null)
+                        insertCommand.Dispose();
+                    IDisposable deleteCommand = (IDisposable)this.DeleteCommand;
+                    if (deleteCommand != null)
+                        deleteCommand.Dispose();
+                }
+                finally
+                {
+                    // Base disposal runs even if disposing a command throws.
+                    base.Dispose(true);
+                }
+            }
+            else
+                base.Dispose(false);
+        }
+
+        protected override int Fill(DataTable dataTable, IDataReader reader)
+        {
+            int num = base.Fill(dataTable, reader);
+            // The reader passed in must be this provider's reader, or the cast throws.
+            this.SetColumnStyle(dataTable, (ObbetecDataReader)reader);
+            return num;
+        }
+
+        public virtual int Fill(DataSet dataSet, int startRecord, int maxRecords, string srcTable)
+        {
+            int num = base.Fill(dataSet, startRecord, maxRecords, srcTable);
+            // Only the first table in the set gets its column style, and the select command must
+            // still have an active reader.
+            this.SetColumnStyle(dataSet.Tables[0], this.SelectCommand.ActiveReader);
+            return num;
+        }
+
+        public virtual int Fill(DataSet dataSet, string srcTable)
+        {
+            int num = base.Fill(dataSet, srcTable);
+            this.SetColumnStyle(dataSet.Tables[0], this.SelectCommand.ActiveReader);
+            return num;
+        }
+
+        public virtual int Fill(DataTable dataTable)
+        {
+            int num = base.Fill(dataTable);
+            this.SetColumnStyle(dataTable, this.SelectCommand.ActiveReader);
+            return num;
+        }
+
+        public override int Fill(DataSet dataSet)
+        {
+            int sourceRows = base.Fill(dataSet);
+            DataTable dataTable = dataSet.Tables[0];
+            this.SetColumnStyle(dataTable, this.SelectCommand.ActiveReader);
+            return sourceRows;
+        }
+
+        /// <summary>
+        /// Columns past VisibleFieldCount are hidden, and visible columns with table ordinal -1
+        /// have no base table column, so they are made read-only. The view's add, edit and delete
+        /// flags copy the reader's.
+        /// </summary>
+        private void SetColumnStyle(DataTable dataTable, ObbetecDataReader reader)
+        {
+            int index = 0;
+            // With zero fields the loop is skipped and only the view flags are set.
+            if (index < reader.FieldCount)
+            {
+                do
+                {
+                    if (index >= reader.VisibleFieldCount)
+                        dataTable.Columns[index].ColumnMapping = MappingType.Hidden;
+                    else if (reader.Fields[index].tableOrdinal == -1)
+                        dataTable.Columns[index].ReadOnly = true;
+                    ++index;
+                } while (index < reader.FieldCount);
+            }
+            dataTable.DefaultView.AllowNew = reader.AllowAdd;
+            dataTable.DefaultView.AllowEdit = reader.AllowEdit;
+            dataTable.DefaultView.AllowDelete = reader.AllowDelete;
+        }
+
+        protected override int Update(DataRow[] dataRows, DataTableMapping tableMapping)
+        {
+            // Commands are built before the base update so the base has statements to run for each
+            // row.
+            this.InitializeCommandBuilder();
+            return base.Update(dataRows, tableMapping);
+        }
+
+        private void InitializeCommandBuilder()
+        {
+            // Builds nothing once a builder exists or when no reader is active, so commands are
+            // made at most once per select command.
+            if (this.builder != null || this.SelectCommand.ActiveReader == null)
+                return;
+            // A command the caller already set is kept; only missing ones are generated, and only
+            // when the reader allows that operation.
+            if (this.SelectCommand.ActiveReader.AllowAdd && this.InsertCommand == null)
+            {
+                if (this.builder == null)
+                    this.builder = new ObbetecCommandBuilder(this.SelectCommand);
+                this.InsertCommand = this.builder.PrepareInsertCommand();
+            }
+            if (this.SelectCommand.ActiveReader.AllowDelete && this.DeleteCommand == null)
+            {
+                if (this.builder == null)
+                    this.builder = new ObbetecCommandBuilder(this.SelectCommand);
+                this.DeleteCommand = this.builder.MakeDeleteCommand();
+            }
+            if (!this.SelectCommand.ActiveReader.AllowEdit || this.UpdateCommand != null)
+                return;
+            if (this.builder == null)
+                this.builder = new ObbetecCommandBuilder(this.SelectCommand);
+            this.UpdateCommand = (DbCommand)this.builder.MakeUpdateCommand();
+        }
+
+        /// <summary>
+        /// Left empty, so the base never raises RowUpdating from here.
+        /// </summary>
+        protected override void OnRowUpdating(RowUpdatingEventArgs args)
+        {
+        }
+
+        public virtual RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping)
+        {
+            return (RowUpdatingEventArgs)new ObbetecRowUpdatingEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
+        }
+
+        /// <summary>
+        /// Keys for the Events handler list; each adapter stores its handlers under these shared
+        /// objects.
+        /// </summary>
+        private static object EventRowUpdating = new object();
+        private static object EventRowUpdated = new object();
+
+        public event ObbetecRowUpdatingEventHandler RowUpdating
+        {
+            add
+            {
+                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdating, (Delegate)value);
+            }
+            remove
+            {
+                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdating, (Delegate)value);
+            }
+        }
+
+        public event ObbetecRowUpdatedEventHandler RowUpdated
+        {
+            add
+            {
+                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdated, (Delegate)value);
+            }
+            remove
+            {
+                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdated, (Delegate)value);
+            }
+        }
+
+        protected override void OnRowUpdated(RowUpdatedEventArgs args)
+        {
+            // Deleted rows have nothing to read back, so they are skipped.
+            if (args.StatementType == StatementType.Delete)
+                return;
+            DataRow row = args.Row;
+            ObbetecCommand command = (ObbetecCommand)args.Command;
+            // Copies values back into the row and then clears the parameters, so the next row
+            // starts from empty parameters.
+            command.UpdateRow(row);
+            command.ResetParameters();
+        }
+
+        public virtual RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping)
+        {
+            return (RowUpdatedEventArgs)new ObbetecRowUpdatedEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.ComponentModel;
+using System.Data.OleDb;
+
+namespace Obbetec.Data.GarveDex
+{
+    /// <summary>
+    /// Lets callers read and write settings through the base indexer by keyword.
+    /// </summary>
+    [DefaultMember("Item")]
+    internal class ObbetecConnectionStringBuilder : System.Data.Common.DbConnectionStringBuilder
+    {
+        private Hashtable _properties;
+
+        public ObbetecConnectionStringBuilder()
+        {
+            Hashtable properties = new Hashtable();
+
+            _properties = properties;
+
+            // Fills the property table used for designer support; it runs after _properties is
+            // set.
+            GetProperties(properties);
+        }
+
+        [Browsable(true)]
+        [DisplayName("Data Source")]
+        [DefaultValue("")]
+        public string DataSource
+        {
+            get
+            {
+                object v;
+
+                // TryGetValue leaves v null for a key that was never set, so this ToString throws
+                // instead of returning the empty default.
+                TryGetValue("Data Source", out v);
+
+                return v.ToString();
+            }
+            set
+            {
+                this["Data Source"] = value;
+            }
+        }
+
+        [Browsable(true)]
+        [DefaultValue(999)]
+        [DisplayName("Port")]
+        public int Port
+        {
+            get
+            {
+                object v;
+
+                // Convert.ToInt32 of a missing value gives 0, not the declared default of 999.
+                TryGetValue("Port", out v);
+
+                return Convert.ToInt32(v);
+            }
+            set
+            {
+                this["Port"] = value;
+            }
+        }
+
+        [DisplayName("Initial Catalog")]
+        [DefaultValue("")]
+        [Browsable(true)]
+        public string InitialCatalog
+        {
+            get
+            {
+                object v;
+
+                TryGetValue("Initial Catalog", out v);
+
+                return v.ToString();
+            }
+            set
+            {
+                this["Initial Catalog"] = value;
+            }
+        }
+
+        [DisplayName("Username")]
+        [DefaultValue("")]
+        [Browsable(true)]
+        public string Username
+        {
+            get
+            {
+                object v;
+
+                TryGetValue("Username", out v);
+
+                return v.ToString();
+            }
+            set
+            {
+                this["Username"] = value;
+            }
+        }
+
+        [Browsable(true)]
+        [DisplayName("Password")]
+        [DefaultValue("")]
+        public string Password
+        {
+            get
+            {
+                object v;
+
+                TryGetValue("Password", out v);
+
+                return v.ToString();
+            }
+            set
+            {
+                this["Password"] = value;
+            }
+        }
+
+    }
+}
