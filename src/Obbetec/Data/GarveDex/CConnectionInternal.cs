@@ -45,6 +45,8 @@ namespace Obbetec.Data.GarveDex
         public static extern void dtor_x64(IntPtr p0);
         [DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?Version@CConnection@scdriver@@QAEXPADH@Z")]
         public static extern void _Version_x86(IntPtr p0, IntPtr p1, int p2);
+        [DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?Version@CConnection@scdriver@@QEAAXPEADH@Z")]
+        public static extern void _Version_x64(IntPtr p0, IntPtr p1, int p2);
         [DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?ConnectServer@CConnection@scdriver@@QAEXPB_WHGJ@Z")]
         public static extern void _Connect_x86(IntPtr p0, IntPtr p1, int p2, ushort p3, int p4);
         [DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?ConnectServer@CConnection@scdriver@@QEAAXPEB_WHGJ@Z")]
@@ -342,6 +344,10 @@ namespace Obbetec.Data.GarveDex
             if (IntPtr.Size == 4)
             {
                 _Version_x86(this.context, ptr, num);
+            }
+            else
+            {
+                _Version_x64(this.context, ptr, num);
             }
             string str = Marshal.PtrToStringAnsi(ptr);
             Marshal.FreeHGlobal(ptr);

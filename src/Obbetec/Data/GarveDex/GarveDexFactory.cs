@@ -28,8 +28,8 @@ namespace Obbetec.Data.GarveDex
 
         public override DbConnectionStringBuilder CreateConnectionStringBuilder()
         {
-            // The returned builder starts with an empty value for every keyword, so reading the
-            // string properties throws until each is set.
+            // The returned builder starts with no keyword set, so its properties read as their
+            // declared defaults.
             return new ObbetecConnectionStringBuilder();
         }
 

@@ -27,7 +27,7 @@ namespace Obbetec.Data.GarveDex
             IDisposable disposable = conn.enlistment as IDisposable;
             if (disposable != null)
                 disposable.Dispose();
-            conn.enlistment = (object)null;
+            conn.enlistment = null;
             conn.Release();
         }
 
@@ -46,7 +46,7 @@ namespace Obbetec.Data.GarveDex
                 IDisposable disposable = cconnectionInternal.enlistment as IDisposable;
                 if (disposable != null)
                     disposable.Dispose();
-                cconnectionInternal.enlistment = (object)null;
+                cconnectionInternal.enlistment = null;
                 cconnectionInternal.Release();
             }
         }
@@ -75,7 +75,7 @@ namespace Obbetec.Data.GarveDex
                 IDisposable disposable = cconnectionInternal.enlistment as IDisposable;
                 if (disposable != null)
                     disposable.Dispose();
-                cconnectionInternal.enlistment = (object)null;
+                cconnectionInternal.enlistment = null;
                 cconnectionInternal.Release();
             }
         }

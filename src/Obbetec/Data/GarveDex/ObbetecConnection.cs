@@ -131,7 +131,6 @@ namespace Obbetec.Data.GarveDex
         public override string Database
         {
             get { return database; }
-            set { database = value; }
         }
 
         public virtual string Username
@@ -159,7 +158,6 @@ namespace Obbetec.Data.GarveDex
         public override int ConnectionTimeout 
         { 
             get { return timeout; }
-            set { timeout = value; }
         }
 
         public virtual ConnectionLanguage Language
@@ -970,9 +968,8 @@ namespace Obbetec.Data.GarveDex
 
         private int RecognizeParameter (string parameter) 
         {
-            String[] paramTokens = SplitString (parameter, "=");
-            // A value that itself contains '=' splits into more than two tokens and is silently
-            // ignored instead of being recognised.
+            // The key ends at the first '='; the value may itself contain '=', as a password can.
+            String[] paramTokens = parameter.Split (new char[] {'='}, 2);
             if (paramTokens.Length == 2) {
                 return RecognizeKeyValuePair (paramTokens[0],
                                               paramTokens[1]);

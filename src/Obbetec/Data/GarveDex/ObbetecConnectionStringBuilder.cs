@@ -34,11 +34,11 @@ namespace Obbetec.Data.GarveDex
             {
                 object v;
 
-                // TryGetValue leaves v null for a key that was never set, so this ToString throws
-                // instead of returning the empty default.
+                // TryGetValue leaves v null for a key that was never set, which reads as the empty
+                // default.
                 TryGetValue("Data Source", out v);
 
-                return v.ToString();
+                return (v == null) ? "" : v.ToString();
             }
             set
             {
@@ -55,10 +55,10 @@ namespace Obbetec.Data.GarveDex
             {
                 object v;
 
-                // Convert.ToInt32 of a missing value gives 0, not the declared default of 999.
+                // A missing value reads as the declared default of 999.
                 TryGetValue("Port", out v);
 
-                return Convert.ToInt32(v);
+                return (v == null) ? 999 : Convert.ToInt32(v);
             }
             set
             {
@@ -77,7 +77,7 @@ namespace Obbetec.Data.GarveDex
 
                 TryGetValue("Initial Catalog", out v);
 
-                return v.ToString();
+                return (v == null) ? "" : v.ToString();
             }
             set
             {
@@ -96,7 +96,7 @@ namespace Obbetec.Data.GarveDex
 
                 TryGetValue("Username", out v);
 
-                return v.ToString();
+                return (v == null) ? "" : v.ToString();
             }
             set
             {
@@ -115,7 +115,7 @@ namespace Obbetec.Data.GarveDex
 
                 TryGetValue("Password", out v);
 
-                return v.ToString();
+                return (v == null) ? "" : v.ToString();
             }
             set
             {

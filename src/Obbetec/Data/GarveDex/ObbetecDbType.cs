@@ -27,6 +27,10 @@ namespace Obbetec.Data.GarveDex
         DateTime   = 7,
         Decimal    = 2048,
         Null       = 1,
-        Guid       = 72
+        Guid       = 72,
+        Long       = 32768,
+        Enumeration = 32770,
+        AlwaysNumericEnumeration = 32771,
+        AlwaysStringEnumeration = 32772
     }
 }

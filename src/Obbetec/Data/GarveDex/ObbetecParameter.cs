@@ -58,7 +58,7 @@ namespace Obbetec.Data.GarveDex
         {
             InternalConstruction(name, obbetecType);
             _size = size;
-            _direction = direction;
+            Direction = direction;
             this._isNullable = isNullable;
             _precision = precision;
             _scale = scale;
@@ -353,7 +353,7 @@ namespace Obbetec.Data.GarveDex
             _value = null;
             _size = 0;
             _srcColumn = string.Empty;
-            _direction = System.Data.ParameterDirection.Input;
+            Direction = System.Data.ParameterDirection.Input;
             _isNullable = false;
             _precision = 0;
             _scale = 0;

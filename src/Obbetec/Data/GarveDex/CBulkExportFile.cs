@@ -1,0 +1,166 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+namespace Obbetec.Data.GarveDex
+{
+	/// <summary>
+	/// The twin of CBulkImportFile: it writes a table to a file in the given format.
+	/// </summary>
+	internal class CBulkExportFile : IDisposable
+	{
+		private IntPtr context;
+
+		private IntPtr msg;
+
+		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="??0CBulkExportFile@scdriver@@QAE@XZ")]
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		private static extern void CBulkExportFile_ctor_x86(IntPtr p0);
+
+		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="??0CBulkExportFile@scdriver@@QEAA@XZ")]
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		private static extern void CBulkExportFile_ctor_x64(IntPtr p0);
+
+		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="??1CBulkExportFile@scdriver@@QAE@XZ")]
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		private static extern void CBulkExportFile_dtor_x86(IntPtr p0);
+
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="??1CBulkExportFile@scdriver@@QEAA@XZ")]
+		private static extern void CBulkExportFile_dtor_x64(IntPtr p0);
+
+		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="?get_class_size@CBulkExportFile@scdriver@@SGHXZ")]
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		private static extern int CBulkExportFile_GetSize_x86();
+
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="?get_class_size@CBulkExportFile@scdriver@@SAHXZ")]
+		private static extern int CBulkExportFile_GetSize_x64();
+
+		/// <summary>
+		/// The callback delegate is marshalled to a native function pointer. The marshaller keeps
+		/// the delegate alive only for the duration of this call.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?Export@CBulkExportFile@scdriver@@QAEXPAVCConnection@2@PB_W11P6GXABH2@Z@Z")]
+		private static extern void CBulkExportFile_Export_x86(IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3, IntPtr p4, BULK_TRANSFER_CALLBACK p5);
+
+		[MethodImpl(MethodImplOptions.ForwardRef)]
+		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?Export@CBulkExportFile@scdriver@@QEAAXPEAVCConnection@2@PEB_W11P6AXAEBH2@Z@Z")]
+		private static extern void CBulkExportFile_Export_x64(IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3, IntPtr p4, BULK_TRANSFER_CALLBACK p5);
+
+		/// <summary>
+		/// The size comes from the native library, and the native constructor runs in place on the
+		/// allocated memory.
+		/// </summary>
+		public CBulkExportFile()
+		{
+			new ScdriverDLLDependency();
+			if (IntPtr.Size != 4)
+			{
+				IntPtr intPtr = Marshal.AllocHGlobal(CBulkExportFile.CBulkExportFile_GetSize_x64());
+				this.context = intPtr;
+				CBulkExportFile.CBulkExportFile_ctor_x64(this.context);
+			}
+			else
+			{
+				IntPtr intPtr1 = Marshal.AllocHGlobal(CBulkExportFile.CBulkExportFile_GetSize_x86());
+				this.context = intPtr1;
+				CBulkExportFile.CBulkExportFile_ctor_x86(this.context);
+			}
+			IntPtr intPtr2 = Marshal.AllocHGlobal(1024);
+			this.msg = intPtr2;
+		}
+
+		private void OnDispose()
+		{
+			this.ReleaseNative();
+		}
+
+		/// <summary>
+		/// Destructor before FreeHGlobal, and each pointer is zeroed after freeing, so repeated
+		/// calls do nothing.
+		/// </summary>
+		private void ReleaseNative()
+		{
+			if (this.context != IntPtr.Zero)
+			{
+				if (IntPtr.Size != 4)
+				{
+					CBulkExportFile.CBulkExportFile_dtor_x64(this.context);
+				}
+				else
+				{
+					CBulkExportFile.CBulkExportFile_dtor_x86(this.context);
+				}
+				Marshal.FreeHGlobal(this.context);
+				this.context = IntPtr.Zero;
+			}
+			if (this.msg != IntPtr.Zero)
+			{
+				Marshal.FreeHGlobal(this.msg);
+				this.msg = IntPtr.Zero;
+			}
+		}
+
+		/// <summary>
+		/// Arguments reach the native call in the order table, file name, format, callback,
+		/// whatever order the locals are read in.
+		/// </summary>
+		public void Export(CConnectionInternal conn, string _table, string _filename, string _format, BULK_TRANSFER_CALLBACK callback)
+		{
+			// Nesting keeps all three strings allocated until the native export returns.
+			using (UnicodeString unicodeString = new UnicodeString(_table))
+			{
+				using (UnicodeString unicodeString1 = new UnicodeString(_filename))
+				{
+					using (UnicodeString unicodeString2 = new UnicodeString(_format))
+					{
+						using (_node_exception __node_exception = new _node_exception(this.msg))
+						{
+							_node_exception.SetExceptionHandler(__node_exception.msg);
+							if (IntPtr.Size != 4)
+							{
+								IntPtr value = unicodeString2.Value;
+								IntPtr intPtr = unicodeString1.Value;
+								IntPtr value1 = unicodeString.Value;
+								CBulkExportFile.CBulkExportFile_Export_x64(this.context, conn.context, value1, intPtr, value, callback);
+							}
+							else
+							{
+								IntPtr intPtr1 = unicodeString2.Value;
+								IntPtr value2 = unicodeString1.Value;
+								IntPtr value3 = unicodeString.Value;
+								CBulkExportFile.CBulkExportFile_Export_x86(this.context, conn.context, value3, value2, intPtr1, callback);
+							}
+							__node_exception.end_handler();
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Both branches do the same thing. Finalization is suppressed only by the public Dispose.
+		/// </summary>
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e)
+		{
+			if (!e)
+			{
+				this.ReleaseNative();
+			}
+			else
+			{
+				this.ReleaseNative();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}

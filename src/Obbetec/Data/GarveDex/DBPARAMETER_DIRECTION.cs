@@ -1,0 +1,6 @@
+namespace Obbetec.Data.GarveDex
+{
+    /* Description: -Native parameter direction; it takes the values of ParameterDirection.
+     */
+    public enum DBPARAMETER_DIRECTION { };
+}
