@@ -387,6 +387,11 @@ namespace Obbetec.Data.GarveDex
 
         public override void Open() 
         {
+            // Close drops the native connection, so a closed connection gets a new one here.
+            if (sdkConnection == null) {
+                sdkConnection = new CConnectionInternal ();
+                sdkConnection.AddRef ();
+            }
             CConnectionInternal sc = sdkConnection;
 
             // Open is a no-op on an already open connection. Any state other than Open or Closed

@@ -267,7 +267,7 @@ namespace Obbetec.Data.GarveDex
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return this.recordsetCount != 0;
+                return this.hasRows;
             }
         }
 
@@ -829,8 +829,8 @@ namespace Obbetec.Data.GarveDex
             double cpuTime = 0;
             this.hasRows = !this.recordset.IsEOF();
             this.recordset.GetSchemaInfo(ref recordsetCount, ref recordsAffected, ref allowAdd, ref allowEdit, ref allowDelete, ref queryPriority, ref throttlePriority, ref quants0, ref quants1, ref quants2, ref quants3, ref memPages, ref diskPages, ref cpuTime);
-            // The native count is unsigned and is narrowed to int here. HasRows tests it for
-            // nonzero, and IsChart tests it for exactly 2.
+            // The native count is unsigned and is narrowed to int here. IsChart tests it for
+            // exactly 2.
             this.recordsetCount = (int)recordsetCount;
             this.recordsAffected = recordsAffected;
             this.allowAdd = allowAdd != 0;

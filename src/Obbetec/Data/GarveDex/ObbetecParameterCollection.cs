@@ -153,7 +153,7 @@ namespace Obbetec.Data.GarveDex
 
         public override void CopyTo(Array arr, int index)
         {
-
+            ((ICollection)this.parameters).CopyTo(arr, index);
         }
 
         public override void Clear()
