@@ -264,6 +264,8 @@ namespace Obbetec.Data.GarveDex
                     // The enlistment holds its own reference, so the connection outlives the
                     // caller's Release until the enlistment's reference is released too.
                     this.ref_count++;
+                    // The native transaction that the enlistment commits or aborts begins here.
+                    this.BeginTransaction(TRAN_ISOLATION_LEVEL.READ_COMMITTED);
                     this.enlistment = new ObbetecEnlistment(this, current);
                 }
             }

@@ -1,0 +1,57 @@
+using System;
+using System.Data;
+using System.Transactions;
+using Xunit;
+using IsolationLevel = System.Data.IsolationLevel;
+
+namespace Obbetec.Data.GarveDex.Tests
+{
+    public class TransactionTests
+    {
+        static object Count(TempDatabase db)
+        {
+            using (ObbetecConnection connection = db.Open())
+                return new ObbetecCommand("SELECT COUNT(*) FROM t", connection).ExecuteScalar();
+        }
+
+        [Fact]
+        public void CommitKeepsRowsAndRollbackRemovesThem()
+        {
+            using (var db = new TempDatabase())
+            using (ObbetecConnection connection = db.Open()) {
+                TempDatabase.Execute(connection, "CREATE TABLE t(a int)");
+                using (ObbetecTransaction transaction = connection.BeginTransaction()) {
+                    TempDatabase.Execute(connection, "INSERT INTO t VALUES(1)");
+                    transaction.Commit();
+                }
+                using (ObbetecTransaction transaction = connection.BeginTransaction(IsolationLevel.Serializable)) {
+                    TempDatabase.Execute(connection, "INSERT INTO t VALUES(2)");
+                    transaction.Rollback();
+                }
+                Assert.Equal(1L, Count(db));
+                Assert.Throws<ArgumentException>(() => connection.BeginTransaction(IsolationLevel.ReadUncommitted));
+                connection.Close();
+                Assert.Throws<InvalidOperationException>(() => connection.BeginTransaction());
+            }
+        }
+
+        [Fact]
+        public void TransactionScopeKeepsOnlyCompletedWork()
+        {
+            using (var db = new TempDatabase()) {
+                using (ObbetecConnection connection = db.Open())
+                    TempDatabase.Execute(connection, "CREATE TABLE t(a int)");
+                using (var scope = new TransactionScope()) {
+                    using (ObbetecConnection connection = db.Open())
+                        TempDatabase.Execute(connection, "INSERT INTO t VALUES(1)");
+                    scope.Complete();
+                }
+                using (new TransactionScope()) {
+                    using (ObbetecConnection connection = db.Open())
+                        TempDatabase.Execute(connection, "INSERT INTO t VALUES(2)");
+                }
+                Assert.Equal(1L, Count(db));
+            }
+        }
+    }
+}
