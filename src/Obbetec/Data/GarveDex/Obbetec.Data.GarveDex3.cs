@@ -118,7 +118,6 @@ namespace Obbetec.Data.GarveDex
             {
                 try
                 {
-                    // The update command is not disposed here, only select, insert and delete.
                     IDisposable selectCommand = (IDisposable)this.SelectCommand;
                     if (selectCommand != null)
                         selectCommand.Dispose();
@@ -128,6 +127,9 @@ namespace Obbetec.Data.GarveDex
                     IDisposable deleteCommand = (IDisposable)this.DeleteCommand;
                     if (deleteCommand != null)
                         deleteCommand.Dispose();
+                    IDisposable updateCommand = (IDisposable)this.UpdateCommand;
+                    if (updateCommand != null)
+                        updateCommand.Dispose();
                 }
                 finally
                 {
@@ -238,14 +240,14 @@ namespace Obbetec.Data.GarveDex
             this.UpdateCommand = (DbCommand)this.builder.MakeUpdateCommand();
         }
 
-        /// <summary>
-        /// Left empty, so the base never raises RowUpdating from here.
-        /// </summary>
         protected override void OnRowUpdating(RowUpdatingEventArgs args)
         {
+            ObbetecRowUpdatingEventHandler handler = (ObbetecRowUpdatingEventHandler)this.Events[ObbetecDataAdapter.EventRowUpdating];
+            if (handler != null)
+                handler((object)this, (ObbetecRowUpdatingEventArgs)args);
         }
 
-        public virtual RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping)
+        protected override RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping)
         {
             return (RowUpdatingEventArgs)new ObbetecRowUpdatingEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
         }
@@ -283,8 +285,12 @@ namespace Obbetec.Data.GarveDex
 
         protected override void OnRowUpdated(RowUpdatedEventArgs args)
         {
-            // Deleted rows have nothing to read back, so they are skipped.
-            if (args.StatementType == StatementType.Delete)
+            ObbetecRowUpdatedEventHandler handler = (ObbetecRowUpdatedEventHandler)this.Events[ObbetecDataAdapter.EventRowUpdated];
+            if (handler != null)
+                handler((object)this, (ObbetecRowUpdatedEventArgs)args);
+            // Deleted rows and rows whose update failed have nothing to read back, so they are
+            // skipped.
+            if (args.StatementType == StatementType.Delete || args.Status == UpdateStatus.ErrorsOccurred)
                 return;
             DataRow row = args.Row;
             ObbetecCommand command = (ObbetecCommand)args.Command;
@@ -294,7 +300,7 @@ namespace Obbetec.Data.GarveDex
             command.ResetParameters();
         }
 
-        public virtual RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping)
+        protected override RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping)
         {
             return (RowUpdatedEventArgs)new ObbetecRowUpdatedEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
         }

@@ -253,6 +253,8 @@ namespace Obbetec.Data.GarveDex
             this.isDefault = false;
             this.isNullable = false;
             this.fieldName = field.GetName();
+            // ReadDbSchema replaces the base name with the table column's when it reads one.
+            this.baseName = this.fieldName;
             this.isPrimaryKey = ((int)vmask & 4) >> 2 != 0;
             this.isPartitionField = ((int)vmask & 8) >> 3 != 0;
             this.ordinal = this.fieldInfo.GetId();

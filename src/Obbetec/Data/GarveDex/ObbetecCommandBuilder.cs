@@ -99,8 +99,9 @@ namespace Obbetec.Data.GarveDex
             // ones add to it.
             if (enumer.MoveNext()) do { cmd = ((TABLE_SCHEMA)enumer.Value).PrepareInsertCommand(command.Connection, cmd); } while (enumer.MoveNext());
 
-            // With no tables cmd is still null here and this call throws NullReferenceException.
-            cmd.SetBuilder(this);
+            // With no updatable table there is no insert command, and the adapter refuses new rows.
+            if (cmd != null)
+                cmd.SetBuilder(this);
 
             return cmd;
         }

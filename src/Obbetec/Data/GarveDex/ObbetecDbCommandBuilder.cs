@@ -137,11 +137,12 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Left empty so parameters keep the settings the base class gives them from the schema.
+        /// Gives the parameter its column's provider type from the schema. The base class reuses a
+        /// parameter for another column when it builds a command for a row.
         /// </summary>
         protected override void ApplyParameterInfo([In] System.Data.Common.DbParameter parameter, [In] System.Data.DataRow row, [In] System.Data.StatementType statementType, [MarshalAs(UnmanagedType.U1)] Boolean whereClause)
         {
-
+            ((ObbetecParameter)parameter).ObbetecType = (ObbetecDbType)Enum.Parse(typeof(ObbetecDbType), (string)row[SchemaTableColumn.ProviderType]);
         }
 
         protected override string GetParameterName(string parameterName)

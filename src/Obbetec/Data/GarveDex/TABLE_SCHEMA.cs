@@ -35,9 +35,9 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Appends an INSERT to CommandText. It reads command.Parameters by the enumeration index
-        /// i, so it relies on the parameters having been added in the same column order, as
-        /// PrepareInsertCommand does. A null command does nothing.
+        /// Appends an INSERT to CommandText. It finds each column's parameter by the name that
+        /// PrepareInsertCommand gave it, which adds none for a hidden or blob column. A null
+        /// command does nothing.
         /// </summary>
         public void MakeInsert(ObbetecCommand command)
         {
@@ -57,7 +57,10 @@ namespace Obbetec.Data.GarveDex
                 {
                     bool isMagicNull = false;
 
-                    parameter = command.Parameters[i];
+                    int index = command.Parameters.IndexOf(String.Format("p{0}{1}", table_id, i));
+                    if (index < 0)
+                        continue;
+                    parameter = command.Parameters[index];
                     field = (ObbetecDbField)enumerator.Value;
 
                     // The effective direction is recomputed from the requested one on every call,
