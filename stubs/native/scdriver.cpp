@@ -561,7 +561,7 @@ struct EmbState {
 // ---- connections ----------------------------------------------------------------------------
 
 struct Conn {
-    std::string folder, catalog;
+    std::string folder, catalog, username;
     std::shared_ptr<EmbState> emb;
     std::map<std::string, std::string> schemas;  // catalog name -> SQLite schema name
     sqlite3 *db = nullptr;
@@ -647,12 +647,13 @@ struct Conn {
     }
 
     // Opens the named catalog as SQLite's main schema and attaches the folder's other catalogs.
-    void setDatabase(unsigned short prio, const std::string &database)
+    void setDatabase(unsigned short prio, const std::string &database, const std::string &user)
     {
         if (!connected)
             fail("The connection is not open.");
         std::string name = database.empty() ? "main" : database;
         priority = prio;
+        username = user;
         if (db && name != catalog) {
             if (!sqlite3_get_autocommit(db))
                 fail("The database cannot be changed inside a transaction.");
@@ -1367,14 +1368,14 @@ EXPORT void CConnection_ConnectServer(Conn *c, const char16_t *host, int port, u
 {
     guarded([&] { c->connectServer(utf8(host), port, priority); });
 }
-EXPORT void CConnection_SetDatabase(Conn *c, unsigned short priority, const char16_t *database, const char16_t *, const char16_t *)
+EXPORT void CConnection_SetDatabase(Conn *c, unsigned short priority, const char16_t *database, const char16_t *username, const char16_t *)
 {
-    guarded([&] { c->setDatabase(priority, utf8(database)); });
+    guarded([&] { c->setDatabase(priority, utf8(database), utf8(username)); });
 }
 EXPORT void CConnection_GetDatabase(Conn *c, char16_t *database, char16_t *username)
 {
     copy16(database, utf16(c->catalog), 64);
-    copy16(username, ustr(), 64);
+    copy16(username, utf16(c->username), 64);
 }
 EXPORT void CConnection_SetLanguage(Conn *c, int language) { c->language = language; }
 EXPORT void CConnection_SetTimeout(Conn *c, int seconds)
