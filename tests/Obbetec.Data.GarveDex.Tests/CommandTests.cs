@@ -11,21 +11,14 @@ namespace Obbetec.Data.GarveDex.Tests
         const string InsertAll = "INSERT INTO types(s, i, b, f, d, dt, v, t, nv, nt, bl, g, de, m, sm, bt) " +
                                  "VALUES(@s, @i, @b, @f, @d, @dt, @v, @t, @nv, @nt, @bl, @g, @de, @m, @sm, @bt)";
 
-        static ObbetecParameter Typed(string name, ObbetecDbType type, object value)
-        {
-            var parameter = new ObbetecParameter(name, type);
-            parameter.Value = value;
-            return parameter;
-        }
-
         static ObbetecParameter[] Values(object[] v)
         {
             return new[] {
                 new ObbetecParameter("s", v[0]), new ObbetecParameter("i", v[1]), new ObbetecParameter("b", v[2]),
                 new ObbetecParameter("f", v[3]), new ObbetecParameter("d", v[4]), new ObbetecParameter("dt", v[5]),
-                Typed("v", ObbetecDbType.VarChar, v[6]), Typed("t", ObbetecDbType.Text, v[7]), new ObbetecParameter("nv", v[8]),
-                Typed("nt", ObbetecDbType.NText, v[9]), new ObbetecParameter("bl", v[10]), new ObbetecParameter("g", v[11]),
-                new ObbetecParameter("de", v[12]), Typed("m", ObbetecDbType.Money, v[13]), Typed("sm", ObbetecDbType.SmallMoney, v[14]),
+                TempDatabase.Parameter("v", ObbetecDbType.VarChar, v[6]), TempDatabase.Parameter("t", ObbetecDbType.Text, v[7]), new ObbetecParameter("nv", v[8]),
+                TempDatabase.Parameter("nt", ObbetecDbType.NText, v[9]), new ObbetecParameter("bl", v[10]), new ObbetecParameter("g", v[11]),
+                new ObbetecParameter("de", v[12]), TempDatabase.Parameter("m", ObbetecDbType.Money, v[13]), TempDatabase.Parameter("sm", ObbetecDbType.SmallMoney, v[14]),
                 new ObbetecParameter("bt", v[15]) };
         }
 

@@ -5,14 +5,6 @@ namespace Obbetec.Data.GarveDex.Tests
 {
     public class ProcedureTests
     {
-        static ObbetecParameter Output(string name, ObbetecDbType type, ParameterDirection direction, object value = null)
-        {
-            var parameter = new ObbetecParameter(name, type);
-            parameter.Direction = direction;
-            parameter.Value = value;
-            return parameter;
-        }
-
         [Fact]
         public void OutputParametersReadTheBatchVariables()
         {
@@ -23,9 +15,9 @@ namespace Obbetec.Data.GarveDex.Tests
 
                 var insert = new ObbetecCommand("INSERT INTO items(name) VALUES(@name)\nDECLARE @id bigint\nSET @id=scope_identity()\nDECLARE @qty int\nSET @qty=last_row(qty)", connection);
                 insert.Parameters.Add(new ObbetecParameter("name", "second"));
-                ObbetecParameter id = insert.Parameters.Add(Output("id", ObbetecDbType.BigInt, ParameterDirection.Output));
-                ObbetecParameter qty = insert.Parameters.Add(Output("qty", ObbetecDbType.Int, ParameterDirection.Output));
-                ObbetecParameter untouched = insert.Parameters.Add(Output("untouched", ObbetecDbType.Int, ParameterDirection.InputOutput, 42));
+                ObbetecParameter id = insert.Parameters.Add(TempDatabase.Parameter("id", ObbetecDbType.BigInt, null, ParameterDirection.Output));
+                ObbetecParameter qty = insert.Parameters.Add(TempDatabase.Parameter("qty", ObbetecDbType.Int, null, ParameterDirection.Output));
+                ObbetecParameter untouched = insert.Parameters.Add(TempDatabase.Parameter("untouched", ObbetecDbType.Int, 42, ParameterDirection.InputOutput));
                 insert.ExecuteNonQuery();
                 Assert.Equal(2L, id.Value);
                 Assert.Equal(7, qty.Value);
@@ -33,7 +25,7 @@ namespace Obbetec.Data.GarveDex.Tests
 
                 var update = new ObbetecCommand("UPDATE items SET qty = qty * 3 WHERE id = @key\nDECLARE @qty int\nSET @qty=last_row(qty)", connection);
                 update.Parameters.Add(new ObbetecParameter("key", 2L));
-                qty = update.Parameters.Add(Output("qty", ObbetecDbType.Int, ParameterDirection.InputOutput, 0));
+                qty = update.Parameters.Add(TempDatabase.Parameter("qty", ObbetecDbType.Int, 0, ParameterDirection.InputOutput));
                 Assert.Equal(1, update.ExecuteNonQuery());
                 Assert.Equal(21, qty.Value);
             }

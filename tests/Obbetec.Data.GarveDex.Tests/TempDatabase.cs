@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 
 namespace Obbetec.Data.GarveDex.Tests
@@ -34,6 +35,14 @@ namespace Obbetec.Data.GarveDex.Tests
             foreach (ObbetecParameter parameter in parameters)
                 command.Parameters.Add(parameter);
             return command.ExecuteNonQuery();
+        }
+
+        public static ObbetecParameter Parameter(string name, ObbetecDbType type, object value, ParameterDirection direction = ParameterDirection.Input)
+        {
+            var parameter = new ObbetecParameter(name, type);
+            parameter.Direction = direction;
+            parameter.Value = value;
+            return parameter;
         }
 
         public void Dispose()
