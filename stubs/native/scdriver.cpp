@@ -248,14 +248,19 @@ double oleDate(sqlite3 *db, const Val &v)
 }
 
 // The unscaled integer in 2, 4 or 8 bytes by precision, or 8 low and 4 high bytes above 18.
+// A decimal value as invariant text, a real one rounded to the type's scale.
+std::string decimalText(const Val &v, const TypeInfo &t)
+{
+    if (v.t != SQLITE_FLOAT)
+        return asText(v);
+    char b[400];
+    snprintf(b, sizeof b, "%.*f", t.scale, v.d);
+    return b;
+}
+
 std::string encodeDecimal(const Val &v, const TypeInfo &t)
 {
-    std::string text = asText(v);
-    if (v.t == SQLITE_FLOAT) {
-        char b[400];
-        snprintf(b, sizeof b, "%.*f", t.scale, v.d);
-        text = b;
-    }
+    std::string text = decimalText(v, t);
     const char *p = text.c_str();
     while (isspace(static_cast<unsigned char>(*p)))
         p++;
@@ -1011,7 +1016,7 @@ std::vector<Item> parseBatch(const std::string &batch)
             items.push_back(Item{m[2].matched ? I_SCOPE_IDENTITY : I_LAST_ROW, "", m[1], m[3]});
         else if (items.back().kind == I_SQL)
             items.back().sql += line + "\n";
-        else
+        else if (!blank(line.c_str()))
             items.push_back(Item{I_SQL, line + "\n", "", ""});
         p = e + 1;
     }
@@ -1424,6 +1429,7 @@ EXPORT void CCommand_AddParameter(Command *m, const char16_t *name, int directio
     CCommand_AddParameterData(m, name, direction, type, nullptr, 0);
 }
 // An output parameter reads the variable of its name; false when the batch did not set it.
+// Decimal kinds come back as text and a guid as its 16 bytes, as AddParameter takes them.
 EXPORT char CCommand_GetParameter(Command *m, const char16_t *name, int *type, void *data, int size)
 {
     char found = 0;
@@ -1434,7 +1440,9 @@ EXPORT char CCommand_GetParameter(Command *m, const char16_t *name, int *type, v
         TypeInfo t = var->second.type;
         if (!t.type)
             t.type = valueType(var->second.value);
-        std::string b = encode(m->conn->db, var->second.value, t);
+        bool decimal = t.type == T_DECIMAL || t.type == T_MONEY || t.type == T_SMALLMONEY;
+        std::string b = (decimal && var->second.value.t != SQLITE_NULL) ? decimalText(var->second.value, t) + '\0'
+                                                                         : encode(m->conn->db, var->second.value, t);
         *type = b.empty() ? T_NULL : t.type;
         memcpy(data, b.data(), std::min<size_t>(size, b.size()));
         found = 1;

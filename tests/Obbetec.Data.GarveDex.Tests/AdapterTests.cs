@@ -23,7 +23,7 @@ namespace Obbetec.Data.GarveDex.Tests
         static ObbetecConnection Items(TempDatabase db)
         {
             ObbetecConnection connection = db.Open();
-            TempDatabase.Execute(connection, "CREATE TABLE items(id INTEGER PRIMARY KEY, name nvarchar(20), price double, picture blob)");
+            TempDatabase.Execute(connection, "CREATE TABLE items(id INTEGER PRIMARY KEY, name nvarchar(20), price double, picture blob, qty int NOT NULL DEFAULT 1, cost money NOT NULL DEFAULT 9.99)");
             TempDatabase.Execute(connection, "INSERT INTO items(name, price) VALUES('apple', 1.5), ('pear', 2.5)");
             return connection;
         }
@@ -54,7 +54,7 @@ namespace Obbetec.Data.GarveDex.Tests
         {
             using (var db = new TempDatabase())
             using (ObbetecConnection connection = Items(db)) {
-                var adapter = new ObbetecDataAdapter("SELECT id, name, price, picture FROM items", connection);
+                var adapter = new ObbetecDataAdapter("SELECT id, name, price, picture, qty, cost FROM items", connection);
                 var heard = new List<string>();
                 adapter.RowUpdating += (sender, e) => heard.Add("updating " + e.StatementType);
                 adapter.RowUpdated += (sender, e) => heard.Add("updated " + e.StatementType);
@@ -65,13 +65,15 @@ namespace Obbetec.Data.GarveDex.Tests
                 table.Rows.Add(null, "fig", 4.5);
                 Assert.Equal(2, adapter.Update(table));
                 Assert.Equal(3L, plum["id"]);
+                Assert.Equal(1, plum["qty"]);
+                Assert.Equal(9.99m, plum["cost"]);
                 Assert.Equal(4L, table.Rows[3]["id"]);
 
                 table.Rows[0]["price"] = 9.0;
                 table.Rows[1].Delete();
                 Assert.Equal(2, adapter.Update(table));
 
-                Assert.Equal(new[] { "1|apple|9|", "3|plum|3.5|", "4|fig|4.5|" }, Rows(connection, "SELECT * FROM items ORDER BY id"));
+                Assert.Equal(new[] { "1|apple|9||1|9.9900", "3|plum|3.5||1|9.9900", "4|fig|4.5||1|9.9900" }, Rows(connection, "SELECT * FROM items ORDER BY id"));
                 Assert.Equal(new[] { "updating Insert", "updated Insert", "updating Insert", "updated Insert",
                                      "updating Update", "updated Update", "updating Delete", "updated Delete" }, heard);
 
@@ -113,7 +115,7 @@ namespace Obbetec.Data.GarveDex.Tests
                 table.Rows[0]["name"] = "green apple";
                 table.Rows[1].Delete();
                 Assert.Equal(3, adapter.Update(table));
-                Assert.Equal(new[] { "1|green apple|1.5|", "7|kiwi|0.5|" }, Rows(connection, "SELECT * FROM items ORDER BY id"));
+                Assert.Equal(new[] { "1|green apple|1.5||1|9.9900", "7|kiwi|0.5||1|9.9900" }, Rows(connection, "SELECT * FROM items ORDER BY id"));
             }
         }
     }

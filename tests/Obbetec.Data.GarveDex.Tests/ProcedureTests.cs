@@ -10,7 +10,7 @@ namespace Obbetec.Data.GarveDex.Tests
         {
             using (var db = new TempDatabase())
             using (ObbetecConnection connection = db.Open()) {
-                TempDatabase.Execute(connection, "CREATE TABLE items(id INTEGER PRIMARY KEY, name nvarchar(20), qty int DEFAULT 7)");
+                TempDatabase.Execute(connection, "CREATE TABLE items(id INTEGER PRIMARY KEY, name nvarchar(20), qty int DEFAULT 7, total money DEFAULT 19.95)");
                 TempDatabase.Execute(connection, "INSERT INTO items(name) VALUES('first')");
 
                 var insert = new ObbetecCommand("INSERT INTO items(name) VALUES(@name)\nDECLARE @id bigint\nSET @id=scope_identity()\nDECLARE @qty int\nSET @qty=last_row(qty)", connection);
@@ -23,11 +23,13 @@ namespace Obbetec.Data.GarveDex.Tests
                 Assert.Equal(7, qty.Value);
                 Assert.Equal(42, untouched.Value);
 
-                var update = new ObbetecCommand("UPDATE items SET qty = qty * 3 WHERE id = @key\nDECLARE @qty int\nSET @qty=last_row(qty)", connection);
+                var update = new ObbetecCommand("UPDATE items SET qty = qty * 3, total = total * 2 WHERE id = @key\nDECLARE @qty int\nSET @qty=last_row(qty)\n\nDECLARE @tot money\nSET @tot=last_row(total)", connection);
                 update.Parameters.Add(new ObbetecParameter("key", 2L));
                 qty = update.Parameters.Add(TempDatabase.Parameter("qty", ObbetecDbType.Int, 0, ParameterDirection.InputOutput));
+                ObbetecParameter total = update.Parameters.Add(TempDatabase.Parameter("tot", ObbetecDbType.Money, null, ParameterDirection.Output));
                 Assert.Equal(1, update.ExecuteNonQuery());
                 Assert.Equal(21, qty.Value);
+                Assert.Equal(39.90m, total.Value);
             }
         }
 

@@ -344,6 +344,14 @@ namespace Obbetec.Data.GarveDex
                 return Marshal.PtrToStringUni(data);
             case ObbetecDbType.Bit:
                 return Marshal.ReadByte(data) != 0;
+            case ObbetecDbType.Decimal:
+            case ObbetecDbType.Money:
+            case ObbetecDbType.SmallMoney:
+                return decimal.Parse(Marshal.PtrToStringAnsi(data), CultureInfo.InvariantCulture);
+            case ObbetecDbType.Guid:
+                byte[] bytes = new byte[16];
+                Marshal.Copy(data, bytes, 0, 16);
+                return new Guid(bytes);
             default:
                 return DBNull.Value;
             }
