@@ -46,10 +46,13 @@ namespace Obbetec.Data.GarveDex.Tests
                         TempDatabase.Execute(connection, "INSERT INTO t VALUES(1)");
                     scope.Complete();
                 }
+                // A connection closed inside the scope is released once the scope ends.
+                db.Open("Open Mode=exclusive").Dispose();
                 using (new TransactionScope()) {
                     using (ObbetecConnection connection = db.Open())
                         TempDatabase.Execute(connection, "INSERT INTO t VALUES(2)");
                 }
+                db.Open("Open Mode=exclusive").Dispose();
                 Assert.Equal(1L, Count(db));
             }
         }

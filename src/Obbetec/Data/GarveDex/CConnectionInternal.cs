@@ -261,8 +261,8 @@ namespace Obbetec.Data.GarveDex
                 }
                 else
                 {
-                    // The enlistment holds its own reference, so the connection outlives the
-                    // caller's Release until the enlistment's reference is released too.
+                    // The enlistment holds its own reference, released in Commit or Rollback, so
+                    // the connection outlives the caller's Release until the enlistment's is given back.
                     this.ref_count++;
                     // The native transaction that the enlistment commits or aborts begins here.
                     this.BeginTransaction(TRAN_ISOLATION_LEVEL.READ_COMMITTED);

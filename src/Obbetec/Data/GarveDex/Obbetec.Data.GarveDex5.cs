@@ -16,8 +16,6 @@ namespace Obbetec.Data.GarveDex
         {
             this.scope = _scope;
             this.conn = _cnn;
-            // The reference taken here is released in Commit or Rollback.
-            ++_cnn.ref_count;
             // Volatile enlistment: no recovery; Prepare always votes yes.
             this.scope.EnlistVolatile((IEnlistmentNotification)this, EnlistmentOptions.None);
         }
