@@ -247,7 +247,6 @@ double oleDate(sqlite3 *db, const Val &v)
     return day;
 }
 
-// The unscaled integer in 2, 4 or 8 bytes by precision, or 8 low and 4 high bytes above 18.
 // A decimal value as invariant text, a real one rounded to the type's scale.
 std::string decimalText(const Val &v, const TypeInfo &t)
 {
@@ -258,6 +257,7 @@ std::string decimalText(const Val &v, const TypeInfo &t)
     return b;
 }
 
+// The unscaled integer in 2, 4 or 8 bytes by precision, or 8 low and 4 high bytes above 18.
 std::string encodeDecimal(const Val &v, const TypeInfo &t)
 {
     std::string text = decimalText(v, t);
