@@ -1226,7 +1226,7 @@ struct Embedded {
     }
 };
 
-typedef void (*Progress)(int, int);
+typedef void (*Progress)(const int &, const int &);
 
 void checkFormat(Conn *c, const std::string &format)
 {

@@ -43,9 +43,12 @@ namespace Obbetec.Data.GarveDex.Tests
                 Assert.True(table.DefaultView.AllowNew && table.DefaultView.AllowEdit && table.DefaultView.AllowDelete);
 
                 var set = new DataSet();
+                set.Tables.Add("other");
                 adapter.Fill(set);
-                Assert.Equal(2, set.Tables[0].Rows.Count);
-                Assert.True(set.Tables[0].Columns["twice"].ReadOnly);
+                Assert.Equal(2, set.Tables["Table"].Rows.Count);
+                Assert.True(set.Tables["Table"].Columns["twice"].ReadOnly);
+                adapter.Fill(set, "items");
+                Assert.True(set.Tables["items"].Columns["twice"].ReadOnly);
             }
         }
 
@@ -77,6 +80,14 @@ namespace Obbetec.Data.GarveDex.Tests
                 Assert.Equal(new[] { "updating Insert", "updated Insert", "updating Insert", "updated Insert",
                                      "updating Update", "updated Update", "updating Delete", "updated Delete" }, heard);
 
+                TempDatabase.Execute(connection, "CREATE TABLE tags(id INTEGER PRIMARY KEY, label nvarchar(20))");
+                adapter.SelectCommand = new ObbetecCommand("SELECT id, label FROM tags", connection);
+                var tags = new DataTable();
+                adapter.Fill(tags);
+                tags.Rows.Add(null, "fresh");
+                Assert.Equal(1, adapter.Update(tags));
+                Assert.Equal(new[] { "1|fresh" }, Rows(connection, "SELECT * FROM tags"));
+
                 bool disposed = false;
                 adapter.UpdateCommand.Disposed += (sender, e) => disposed = true;
                 adapter.Dispose();
@@ -91,10 +102,11 @@ namespace Obbetec.Data.GarveDex.Tests
             using (ObbetecConnection connection = db.Open()) {
                 TempDatabase.Execute(connection, "CREATE TABLE heap(name nvarchar(20))");
                 var adapter = new ObbetecDataAdapter("SELECT name FROM heap", connection);
+                new ObbetecDbCommandBuilder(adapter).Dispose();
                 var table = new DataTable();
                 adapter.Fill(table);
                 table.Rows.Add("x");
-                Assert.Throws<InvalidOperationException>(() => adapter.Update(table));
+                Assert.Contains("InsertCommand", Assert.Throws<InvalidOperationException>(() => adapter.Update(table)).Message);
             }
         }
 

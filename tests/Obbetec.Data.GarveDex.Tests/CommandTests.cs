@@ -76,7 +76,7 @@ namespace Obbetec.Data.GarveDex.Tests
                 TempDatabase.Execute(connection, "CREATE TABLE t(a int)");
                 Assert.Equal(3, TempDatabase.Execute(connection, "INSERT INTO t VALUES(1); INSERT INTO t VALUES(2), (3)"));
                 var update = new ObbetecCommand("UPDATE t SET a = a + 10 WHERE a > @min", connection);
-                update.Parameters.Add(new ObbetecParameter("min", 1));
+                update.Parameters.Add(new ObbetecParameter { ParameterName = "min", DbType = DbType.Byte, Value = (byte)1 });
                 var copied = new ObbetecParameter[1];
                 update.Parameters.CopyTo(copied, 0);
                 Assert.Same(update.Parameters[0], copied[0]);

@@ -37,6 +37,7 @@ namespace Obbetec.Data.GarveDex.Tests
             Assert.Equal("/data/db", embedded.EmbeddedDBPath);
             Assert.Equal("sspi", embedded.Username);
             Assert.Equal(999, embedded.Port);
+            Assert.Equal("SSPI", new ObbetecConnection("Data Source=/data/db;Trusted_Connection= True ").Username);
         }
 
         [Theory]

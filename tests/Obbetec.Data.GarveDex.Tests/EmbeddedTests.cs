@@ -33,14 +33,20 @@ namespace Obbetec.Data.GarveDex.Tests
             using (var db = new TempDatabase()) {
                 using (ObbetecConnection connection = db.Open())
                     TempDatabase.Execute(connection, "CREATE TABLE t(a int)");
-                using (var connection = new ObbetecConnection(db.ConnectionString)) {
+                using (var connection = new ObbetecConnection(db.ConnectionString + ";UserName=ann")) {
                     connection.Open();
                     connection.Close();
                     Assert.Equal(ConnectionState.Closed, connection.State);
                     connection.Open();
                     Assert.Equal(1, TempDatabase.Execute(connection, "INSERT INTO t VALUES(1)"));
+                    string database = null, username = null;
+                    connection.sdkConnection.GetDatabase(ref database, ref username);
+                    Assert.Equal(new[] { "main", "ann" }, new[] { database, username });
                     Assert.Contains("SQLite", connection.ServerVersion);
                 }
+                var native = new CConnectionInternal();
+                native.Dispose();
+                native.Dispose();
             }
         }
 

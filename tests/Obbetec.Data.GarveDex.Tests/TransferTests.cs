@@ -27,6 +27,10 @@ namespace Obbetec.Data.GarveDex.Tests
                 TempDatabase.Execute(connection, "INSERT INTO items VALUES(1, 'plain', 1.5), (2, 'comma, \"quote\"\nand break', NULL), (3, '', 2), (4, NULL, 3)");
                 connection.ExportData("items", file, "csv");
                 connection.ImportData("copy", file, "csv");
+                int done = 0, total = 0;
+                using (var export = new CBulkExportFile())
+                    export.Export(connection.sdkConnection, "items", file, "csv", (ref int bytes, ref int totalBytes) => { done = bytes; total = totalBytes; });
+                Assert.Equal(new[] { new FileInfo(file).Length, new FileInfo(file).Length }, new long[] { done, total });
                 Assert.Equal(0L, new ObbetecCommand("SELECT COUNT(*) FROM (SELECT * FROM items EXCEPT SELECT * FROM copy)", connection).ExecuteScalar());
                 Assert.Equal(4L, new ObbetecCommand("SELECT COUNT(*) FROM copy WHERE (name IS NULL) = (id = 4) AND (price IS NULL) = (id = 2)", connection).ExecuteScalar());
 

@@ -52,7 +52,7 @@ namespace Obbetec.Data.GarveDex
 		[MethodImpl(MethodImplOptions.ForwardRef)]
 		private static extern void CCommand_PrepareText_x64(IntPtr p0, IntPtr p1, IntPtr p2);
 
-		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="??PrepareProcedure@CCommand@scdriver@@QAEXPAVCConnection@2@PB_W@Z")]
+		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?PrepareProcedure@CCommand@scdriver@@QAEXPAVCConnection@2@PB_W@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
 		private static extern void CCommand_PrepareProcedure_x86(IntPtr p0, IntPtr p1, IntPtr p2);
 

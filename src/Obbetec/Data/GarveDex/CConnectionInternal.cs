@@ -168,8 +168,8 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// The native destructor must run before FreeHGlobal, the reverse of construction. msg is
-        /// reset to zero after freeing so a repeated call skips it.
+        /// The native destructor must run before FreeHGlobal, the reverse of construction. context
+        /// and msg are reset to zero after freeing so a repeated call skips them.
         /// </summary>
         private void FreeNative()
         {
@@ -184,6 +184,7 @@ namespace Obbetec.Data.GarveDex
                     dtor_x64(this.context);
                 }
                 Marshal.FreeHGlobal(this.context);
+                this.context = IntPtr.Zero;
             }
             if (this.msg != IntPtr.Zero)
             {
@@ -690,7 +691,7 @@ namespace Obbetec.Data.GarveDex
         /// Each buffer is 128 bytes and is read as UTF-16, so it holds at most 64 code units
         /// including the terminator.
         /// </summary>
-        public void GetDatabase(string database, string username)
+        public void GetDatabase(ref string database, ref string username)
         {
             IntPtr ptr = Marshal.AllocHGlobal(0x80);
             IntPtr ptr2 = Marshal.AllocHGlobal(0x80);

@@ -187,7 +187,7 @@ namespace Obbetec.Data.GarveDex
 	public class ScdriverDLLDependency
 	{
 		//Load scdriver.dll file
-		[DllImport("kernel32.dll")]
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 		private static extern IntPtr LoadLibrary(string dllFilePath);
 		public ScdriverDLLDependency()
 		{
@@ -263,19 +263,20 @@ namespace Obbetec.Data.GarveDex
 						System.Security.AccessControl.FileSystemAccessRule rule = new System.Security.AccessControl.FileSystemAccessRule(everyone, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow);
 						sec.AddAccessRule(rule);
 
-						var output = File.Create(fileName, 1024, FileOptions.None, sec);
-
-						int bufferSize = 1024 * 1024;
-						b = new byte[1024 * 1024];
-						// Read returning 0 marks the end of the resource. Each pass writes only
-						// the bytes actually read, at most 1 MB.
-						for (; ; )
+						using (var output = File.Create(fileName, 1024, FileOptions.None, sec))
 						{
-							int ii = input.Read(b, 0, bufferSize);
-							if (ii < 1) break;
-							output.Write(b, 0, ii);
+							int bufferSize = 1024 * 1024;
+							b = new byte[1024 * 1024];
+							// Read returning 0 marks the end of the resource. Each pass writes only
+							// the bytes actually read, at most 1 MB.
+							for (; ; )
+							{
+								int ii = input.Read(b, 0, bufferSize);
+								if (ii < 1) break;
+								output.Write(b, 0, ii);
+							}
+							output.Close();
 						}
-						output.Close();
 						b = null;
 					}
 					catch (Exception) { }
@@ -302,7 +303,7 @@ namespace Obbetec.Data.GarveDex
 	internal class ObbetecDBDLLDependency
 	{
 		public static IntPtr DllPath;
-		[DllImport("kernel32.dll")]
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 		private static extern IntPtr LoadLibrary(string dllFilePath);
 		public ObbetecDBDLLDependency()
 		{
@@ -369,17 +370,18 @@ namespace Obbetec.Data.GarveDex
 					System.Security.AccessControl.FileSystemAccessRule rule = new System.Security.AccessControl.FileSystemAccessRule(everyone, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow);
 					sec.AddAccessRule(rule);
 
-					var output = File.Create(temp_fileName, 1024, FileOptions.None, sec);
-
-					int bufferSize = 1024 * 1024;
-					b = new byte[1024 * 1024];
-					for (; ; )
+					using (var output = File.Create(temp_fileName, 1024, FileOptions.None, sec))
 					{
-						int i = input.Read(b, 0, bufferSize);
-						if (i < 1) break;
-						output.Write(b, 0, i);
+						int bufferSize = 1024 * 1024;
+						b = new byte[1024 * 1024];
+						for (; ; )
+						{
+							int i = input.Read(b, 0, bufferSize);
+							if (i < 1) break;
+							output.Write(b, 0, i);
+						}
+						output.Close();
 					}
-					output.Close();
 					b = null;
 				}
 				catch (Exception) { }

@@ -24,10 +24,16 @@ namespace Obbetec.Data.GarveDex
             set
             {
                 // A new select command invalidates any builder made from the old one, so it is
-                // disposed and cleared before the swap.
+                // disposed and cleared before the swap, with the commands of the adapter, which the
+                // next update builds again for the new select command.
                 IDisposable index = (IDisposable)this.builder;
                 if (index != null)
+                {
                     index.Dispose();
+                    this.InsertCommand = null;
+                    this.DeleteCommand = null;
+                    this.UpdateCommand = null;
+                }
                 this.builder = (ObbetecCommandBuilder)null;
                 base.SelectCommand = (DbCommand)value;
             }
@@ -130,6 +136,9 @@ namespace Obbetec.Data.GarveDex
                     IDisposable updateCommand = (IDisposable)this.UpdateCommand;
                     if (updateCommand != null)
                         updateCommand.Dispose();
+                    IDisposable builder = (IDisposable)this.builder;
+                    if (builder != null)
+                        builder.Dispose();
                 }
                 finally
                 {
@@ -152,16 +161,16 @@ namespace Obbetec.Data.GarveDex
         public virtual int Fill(DataSet dataSet, int startRecord, int maxRecords, string srcTable)
         {
             int num = base.Fill(dataSet, startRecord, maxRecords, srcTable);
-            // Only the first table in the set gets its column style, and the select command must
+            // The table that srcTable maps to gets its column style, and the select command must
             // still have an active reader.
-            this.SetColumnStyle(dataSet.Tables[0], this.SelectCommand.ActiveReader);
+            this.SetColumnStyle(this.FilledTable(dataSet, srcTable), this.SelectCommand.ActiveReader);
             return num;
         }
 
         public virtual int Fill(DataSet dataSet, string srcTable)
         {
             int num = base.Fill(dataSet, srcTable);
-            this.SetColumnStyle(dataSet.Tables[0], this.SelectCommand.ActiveReader);
+            this.SetColumnStyle(this.FilledTable(dataSet, srcTable), this.SelectCommand.ActiveReader);
             return num;
         }
 
@@ -175,9 +184,17 @@ namespace Obbetec.Data.GarveDex
         public override int Fill(DataSet dataSet)
         {
             int sourceRows = base.Fill(dataSet);
-            DataTable dataTable = dataSet.Tables[0];
+            DataTable dataTable = this.FilledTable(dataSet, DbDataAdapter.DefaultSourceTableName);
             this.SetColumnStyle(dataTable, this.SelectCommand.ActiveReader);
             return sourceRows;
+        }
+
+        /// <summary>
+        /// The table of the set that a fill from srcTable goes to, through the table mappings.
+        /// </summary>
+        private DataTable FilledTable(DataSet dataSet, string srcTable)
+        {
+            return dataSet.Tables[this.TableMappings.Contains(srcTable) ? this.TableMappings[srcTable].DataSetTable : srcTable];
         }
 
         /// <summary>

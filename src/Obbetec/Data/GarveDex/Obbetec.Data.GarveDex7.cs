@@ -102,10 +102,10 @@ namespace Obbetec.Data.GarveDex
             }
             set
             {
-                this.obbetecDataType = value;
                 // Setting the stored type also resets the runtime type, so both stay consistent;
-                // an unmapped type throws here.
+                // an unmapped type throws here, before either changes.
                 this.dataType = ObbetecDbField.SystemTypeFromObbetecDataType(value);
+                this.obbetecDataType = value;
             }
         }
 

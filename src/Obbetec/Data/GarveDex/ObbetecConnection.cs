@@ -1005,7 +1005,7 @@ namespace Obbetec.Data.GarveDex
             else if (IsKey (paramKey, "protocol")) {
                 SetProtocol (GetIntParameterValue (paramValue));
             }
-            else if (IsKey (paramKey, "Trusted_Connection") && String.Compare(value, "true") == 0) {
+            else if (IsKey (paramKey, "Trusted_Connection") && String.Compare(paramValue, "true", true) == 0) {
                 username = "SSPI";
             }
             else if (IsKey (paramKey, "Integrated Security")) {

@@ -85,8 +85,8 @@ namespace Obbetec.Data.GarveDex
 
         /// <summary>
         /// Each resource is nulled or zeroed after release, so a second call does nothing. Close
-        /// releases the connection and recordset but leaves the native buffer and pinned handle to
-        /// this method.
+        /// calls it after releasing the connection and recordset, so the native buffer and pinned
+        /// handle are freed here.
         /// </summary>
         private void ReleaseResources()
         {
@@ -424,13 +424,12 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Copies one value per slot of the array. An array longer than FieldCount makes CheckIndex
-        /// throw partway through, after the earlier slots are already filled.
+        /// Copies one value per slot of the array, up to FieldCount, and returns how many it copied.
         /// </summary>
         public override int GetValues(object[] values)
         {
             int index;
-            for (index = 0; index < values.Length; ++index)
+            for (index = 0; index < values.Length && index < this.FieldCount; ++index)
             {
                 this.CheckIndex(index);
                 values[index] = this.fields[index].value;
@@ -627,6 +626,7 @@ namespace Obbetec.Data.GarveDex
                 recordset.Dispose();
                 this.recordset = null;
             }
+            this.ReleaseResources();
         }
 
         [return: MarshalAs(UnmanagedType.U1)]

@@ -166,10 +166,16 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// The handler is kept in a field so the same delegate instance could be removed later.
+        /// The base calls this with its current adapter to detach from it, and with a new one to
+        /// attach. The handler is kept in a field so the same delegate instance can be removed.
         /// </summary>
         protected override void SetRowUpdatingHandler([In] System.Data.Common.DbDataAdapter adapter)
         {
+            if (adapter == base.DataAdapter)
+            {
+                ((ObbetecDataAdapter)adapter).RowUpdating -= rowUpdatingHandler;
+                return;
+            }
             ObbetecRowUpdatingEventHandler del = new ObbetecRowUpdatingEventHandler(RowUpdatingHandler);
 
             rowUpdatingHandler = del;

@@ -80,6 +80,7 @@ namespace Obbetec.Data.GarveDex
         public ObbetecParameter(string name, ObbetecDbType obbetecType, int size)
         {
             InternalConstruction(name, obbetecType);
+            _size = size;
         }
 
         /// <summary>
@@ -171,7 +172,7 @@ namespace Obbetec.Data.GarveDex
                     case DbType.AnsiString:
                         this.ObbetecType = ObbetecDbType.VarChar;
                         break;
-                    case DbType.Byte:
+                    case DbType.Binary:
                         this.ObbetecType = ObbetecDbType.Blob;
                         break;
                     case DbType.Boolean:
@@ -189,6 +190,7 @@ namespace Obbetec.Data.GarveDex
                     case DbType.Guid:
                         this.ObbetecType = ObbetecDbType.Guid;
                         break;
+                    case DbType.Byte:
                     case DbType.UInt16:
                     case DbType.Int16:
                         this.ObbetecType = ObbetecDbType.SmallInt;
@@ -294,7 +296,7 @@ namespace Obbetec.Data.GarveDex
                         else if (value.GetType() == typeof(DateTime))
                             this._obbetecType = ObbetecDbType.DateTime;
                         else if (value.GetType() == typeof(String))
-                            this._obbetecType = ObbetecDbType.VarChar;
+                            this._obbetecType = ObbetecDbType.NVarChar;
                         else if (value.GetType() == typeof(byte[]))
                             this._obbetecType = ObbetecDbType.Blob;
                         else if (value.GetType() == typeof(Guid))

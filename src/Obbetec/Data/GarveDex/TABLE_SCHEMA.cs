@@ -463,6 +463,7 @@ namespace Obbetec.Data.GarveDex
                                 if (nprimary_keys != 1)
                                 {
                                     read_only = true;
+                                    reader.Close();
                                     return;
                                 }
                             }
@@ -483,6 +484,7 @@ namespace Obbetec.Data.GarveDex
                                         if (field2 == null || !field2.isPrimaryKey)
                                         {
                                             read_only = true;
+                                            reader.Close();
                                             return;
                                         }
                                     }

@@ -26,6 +26,8 @@ namespace Obbetec.Data.GarveDex
                 return GCHandle.Alloc((short)value, GCHandleType.Pinned);
             if (value.GetType() == typeof(UInt16))
                 return GCHandle.Alloc((short)(ushort)value, GCHandleType.Pinned);
+            if (value.GetType() == typeof(byte))
+                return GCHandle.Alloc((short)(byte)value, GCHandleType.Pinned);
             throw new ArgumentException(string.Format("Invalid parameter:{0} type. Expected System::Int64, got {1}", parName, value.GetType().FullName));
         }
 
