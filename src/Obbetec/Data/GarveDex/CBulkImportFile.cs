@@ -146,9 +146,9 @@ namespace Obbetec.Data.GarveDex
 		/// Both branches do the same thing. Finalization is suppressed only by the public Dispose.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (!e)
+			if (!disposing)
 			{
 				this.ReleaseNative();
 			}

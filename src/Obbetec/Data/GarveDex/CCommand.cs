@@ -66,7 +66,7 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?AddParameter@CCommand@scdriver@@QAEXPB_WW4DBPARAMETER_DIRECTION@2@W4DATA_TYPE@2@PAXH@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		private static extern void CCommand_AddParameter_x86(IntPtr __unnamed000, IntPtr __unnamed001, DBPARAMETER_DIRECTION __unnamed002, DATA_TYPE __unnamed003, IntPtr __unnamed004, int size);
+		private static extern void CCommand_AddParameter_x86(IntPtr p0, IntPtr p1, DBPARAMETER_DIRECTION p2, DATA_TYPE p3, IntPtr p4, int size);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?AddParameter@CCommand@scdriver@@QAEXPB_WW4DBPARAMETER_DIRECTION@2@W4DATA_TYPE@2@@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
@@ -74,7 +74,7 @@ namespace Obbetec.Data.GarveDex
 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?AddParameter@CCommand@scdriver@@QEAAXPEB_WW4DBPARAMETER_DIRECTION@2@W4DATA_TYPE@2@PEAXH@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		private static extern void CCommand_AddParameter_x64(IntPtr __unnamed000, IntPtr __unnamed001, DBPARAMETER_DIRECTION __unnamed002, DATA_TYPE __unnamed003, IntPtr __unnamed004, int size);
+		private static extern void CCommand_AddParameter_x64(IntPtr p0, IntPtr p1, DBPARAMETER_DIRECTION p2, DATA_TYPE p3, IntPtr p4, int size);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?AddParameter@CCommand@scdriver@@QEAAXPEB_WW4DBPARAMETER_DIRECTION@2@W4DATA_TYPE@2@@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
@@ -86,11 +86,11 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?GetParameter@CCommand@scdriver@@QAE_NPB_WPAW4DATA_TYPE@2@PAXH@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		private static extern sbyte CCommand_GetParameter_x86(IntPtr __unnamed000, IntPtr __unnamed001, [MarshalAs(UnmanagedType.I4)] ref DATA_TYPE __unnamed002, IntPtr __unnamed003, int __unnamed004);
+		private static extern sbyte CCommand_GetParameter_x86(IntPtr p0, IntPtr p1, [MarshalAs(UnmanagedType.I4)] ref DATA_TYPE p2, IntPtr p3, int p4);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?GetParameter@CCommand@scdriver@@QEAA_NPEB_WPEAW4DATA_TYPE@2@PEAXH@Z")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		private static extern sbyte CCommand_GetParameter_x64(IntPtr __unnamed000, IntPtr __unnamed001, [MarshalAs(UnmanagedType.I4)] ref DATA_TYPE __unnamed002, IntPtr __unnamed003, int __unnamed004);
+		private static extern sbyte CCommand_GetParameter_x64(IntPtr p0, IntPtr p1, [MarshalAs(UnmanagedType.I4)] ref DATA_TYPE p2, IntPtr p3, int p4);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?Execute@CCommand@scdriver@@QAEXXZ")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
@@ -345,13 +345,13 @@ namespace Obbetec.Data.GarveDex
 		}
 
 		/// <summary>
-		/// Both branches release the native memory. e only decides whether finalization is also
+		/// Both branches release the native memory. disposing only decides whether finalization is also
 		/// suppressed here.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (!e)
+			if (!disposing)
 			{
 				this.ReleaseNative();
 			}

@@ -186,7 +186,7 @@ namespace Obbetec.Data.GarveDex
 		}
 
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool e)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			this.ReleaseNative();
 		}

@@ -53,14 +53,14 @@ namespace Obbetec.Data.GarveDex
     /// </summary>
     [DllImport("Obbetec.Data.GarveDexNative.x86.dll", EntryPoint = "?ReadField@FIELD_INFO@scdriver@@QAE_NPAXPAH@Z", CallingConvention = CallingConvention.ThisCall)]
     private static extern SByte FIELD_INFO_ReadField_x86(IntPtr p0,
-                                                         IntPtr _unnamed_000,
+                                                         IntPtr p1,
                                                          [MarshalAs(UnmanagedType.I4)]
-                                                                ref Int32 _unnamed_001);
+                                                                ref Int32 p2);
     [DllImport("Obbetec.Data.GarveDexNative.x64.dll", EntryPoint = "?ReadField@FIELD_INFO@scdriver@@QEAA_NPEAXPEAH@Z", CallingConvention = CallingConvention.ThisCall)]
     private static extern SByte FIELD_INFO_ReadField_x64(IntPtr p0,
-                                                         IntPtr _unnamed_000,
+                                                         IntPtr p1,
                                                          [MarshalAs(UnmanagedType.I4)]
-                                                                ref Int32 _unnamed_001);
+                                                                ref Int32 p2);
 
     /// <summary>
     /// The handle is stored as given and passed as this to every native call. The wrapper neither

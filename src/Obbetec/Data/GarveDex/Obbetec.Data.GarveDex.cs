@@ -271,9 +271,9 @@ namespace Obbetec.Data.GarveDex
 							// the bytes actually read, at most 1 MB.
 							for (; ; )
 							{
-								int ii = input.Read(b, 0, bufferSize);
-								if (ii < 1) break;
-								output.Write(b, 0, ii);
+								int i = input.Read(b, 0, bufferSize);
+								if (i < 1) break;
+								output.Write(b, 0, i);
 							}
 							output.Close();
 						}

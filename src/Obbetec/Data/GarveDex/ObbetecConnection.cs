@@ -839,25 +839,25 @@ namespace Obbetec.Data.GarveDex
             DataTable tblIndexes = new DataTable ();
             dataAdapter.SelectCommand.CommandText = commandText;
             dataAdapter.Fill (tblIndexes);
-            int i1 = 0;
-            int i2;
+            int indexRow = 0;
+            int position;
             if (0 < tblIndexes.Rows.Count) {
-                char[] c0 = new char [1] { '|' };
+                char[] separator = new char [1] { '|' };
                 String[] keysArray;
-                String smth;
+                String columnId;
                 String[] restrict2;
                 do {
-                    String keys = Convert.ToString (tblIndexes.Rows[i1][3]);
-                    keysArray = keys.Split (c0);
+                    String keys = Convert.ToString (tblIndexes.Rows[indexRow][3]);
+                    keysArray = keys.Split (separator);
 
                     if (0 < keysArray.Length) {
-                        i2 = 0;
+                        position = 0;
                         do {
-                            smth = keysArray [i2];
+                            columnId = keysArray [position];
                             // Empty segments, such as the one after a trailing '|', are skipped,
                             // but the position counter still advances, so ordinals follow the
                             // segment position in the string.
-                            if (smth.Length > 0) {
+                            if (columnId.Length > 0) {
                                 restrict2 = new string[] {null, null, null, restrict [3]};
 
                                 commandText = @"" +
@@ -869,7 +869,7 @@ namespace Obbetec.Data.GarveDex
                                 // it, and the first three slots are left null. The key segment is
                                 // placed into the SQL text exactly as the server returned it.
                                 ApplyRestrictions("IndexColumns", restrict2, String.Format ("c.table_id = {0} AND c.id = {1}",
-                                                                                            tblIndexes.Rows [i1][4], smth), ref commandText);
+                                                                                            tblIndexes.Rows [indexRow][4], columnId), ref commandText);
 
                                 DataTable tblColumns = new DataTable ();
                                 dataAdapter.SelectCommand.CommandText = commandText;
@@ -880,20 +880,20 @@ namespace Obbetec.Data.GarveDex
                                 // have gaps.
                                 if (tblColumns.Rows.Count != 0) {
                                     DataRow row = tblResult.NewRow ();
-                                    row [0] = tblIndexes.Rows [i1][0];
-                                    row [1] = tblIndexes.Rows [i1][1];
-                                    row [2] = tblIndexes.Rows [i1][2];
+                                    row [0] = tblIndexes.Rows [indexRow][0];
+                                    row [1] = tblIndexes.Rows [indexRow][1];
+                                    row [2] = tblIndexes.Rows [indexRow][2];
                                     row [3] = tblColumns.Rows [0][0];
                                     // The position is 1-based and is stored in a string column.
-                                    row [4] = i2 + 1;
+                                    row [4] = position + 1;
                                     tblResult.Rows.Add (row);
                                 }
                             }
-                            i2 = i2 + 1;
-                        } while (i2 < keysArray.Length);
+                            position = position + 1;
+                        } while (position < keysArray.Length);
                     }
-                    i1 = i1 + 1;
-                } while (i1 < tblIndexes.Rows.Count);
+                    indexRow = indexRow + 1;
+                } while (indexRow < tblIndexes.Rows.Count);
             }
 
             return tblResult;

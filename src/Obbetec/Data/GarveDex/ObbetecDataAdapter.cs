@@ -26,10 +26,10 @@ namespace Obbetec.Data.GarveDex
                 // A new select command invalidates any builder made from the old one, so it is
                 // disposed and cleared before the swap, with the commands of the adapter, which the
                 // next update builds again for the new select command.
-                IDisposable index = (IDisposable)this.builder;
-                if (index != null)
+                IDisposable builder = (IDisposable)this.builder;
+                if (builder != null)
                 {
-                    index.Dispose();
+                    builder.Dispose();
                     this.InsertCommand = null;
                     this.DeleteCommand = null;
                     this.UpdateCommand = null;

@@ -467,30 +467,30 @@ namespace Obbetec.Data.GarveDex
             CheckIndex(i);
             if (buffer == null)
                 return (long)this.fields[i].fieldSize;
-            byte[] numArray = (byte[])this.fields[i].value;
-            long num1 = 0L;
+            byte[] bytes = (byte[])this.fields[i].value;
+            long written = 0L;
             int index = 0;
-            long num2 = 0L;
+            long copied = 0L;
             if (index < length)
             {
-                long num3 = fieldOffset;
+                long source = fieldOffset;
                 while (true)
                 {
-                    long num4 = num1 + bufferOffset;
-                    if (num4 < (long)buffer.Length && num3 < numArray.Length)
+                    long target = written + bufferOffset;
+                    if (target < (long)buffer.Length && source < bytes.Length)
                     {
-                        buffer[(int)num4] = numArray[num3];
-                        ++num2;
-                        ++num1;
+                        buffer[(int)target] = bytes[source];
+                        ++copied;
+                        ++written;
                         ++index;
-                        ++num3;
+                        ++source;
                         if (index < length)
                             continue;
                     }
                     break;
                 }
             }
-            return num2;
+            return copied;
         }
 
         [return: MarshalAs(UnmanagedType.U2)]
@@ -509,30 +509,30 @@ namespace Obbetec.Data.GarveDex
             this.CheckIndex(i);
             if (buffer == null)
                 return (long)this.fields[i].fieldSize;
-            char[] chArray = this.fields[i].value as char[] ?? Convert.ToString(this.fields[i].value).ToCharArray();
-            long num1 = 0L;
+            char[] chars = this.fields[i].value as char[] ?? Convert.ToString(this.fields[i].value).ToCharArray();
+            long written = 0L;
             int index = 0;
-            long num2 = 0L;
+            long copied = 0L;
             if (index < length)
             {
-                long num3 = fieldOffset;
+                long source = fieldOffset;
                 while (true)
                 {
-                    long num4 = num1 + bufferOffset;
-                    if (num4 < (long)buffer.Length && num3 < chArray.Length)
+                    long target = written + bufferOffset;
+                    if (target < (long)buffer.Length && source < chars.Length)
                     {
-                        buffer[(int)num4] = chArray[num3];
-                        ++num2;
-                        ++num1;
+                        buffer[(int)target] = chars[source];
+                        ++copied;
+                        ++written;
                         ++index;
-                        ++num3;
+                        ++source;
                         if (index < length)
                             continue;
                     }
                     break;
                 }
             }
-            return num2;
+            return copied;
         }
 
         public override System.Guid GetGuid(int i)

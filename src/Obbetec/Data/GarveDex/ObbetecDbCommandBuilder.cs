@@ -15,15 +15,15 @@ namespace Obbetec.Data.GarveDex
         {
             // The flag is set only after construction succeeds, so a throwing InternalConstruction
             // disposes the half-built builder.
-            bool bDisposing = false;
+            bool constructed = false;
             try
             {
                 InternalConstruction(adapter);
-                bDisposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!bDisposing)
+                if (!constructed)
                 {
                     Dispose(true);
                 }
@@ -32,15 +32,15 @@ namespace Obbetec.Data.GarveDex
 
         public ObbetecDbCommandBuilder()
         {
-            bool bDisposing = false;
+            bool constructed = false;
             try
             {
                 InternalConstruction(null);
-                bDisposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!bDisposing)
+                if (!constructed)
                 {
                     Dispose(true);
                 }

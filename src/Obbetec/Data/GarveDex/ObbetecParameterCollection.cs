@@ -245,14 +245,14 @@ namespace Obbetec.Data.GarveDex
                 this.Add(enm.Current);
         }
 
-        public override void Insert(int e, object i)
+        public override void Insert(int index, object value)
         {
-            this.parameters.Insert(e, (ObbetecParameter)i);
+            this.parameters.Insert(index, (ObbetecParameter)value);
         }
 
-        public override void Remove(object e)
+        public override void Remove(object value)
         {
-            this.parameters.Remove((ObbetecParameter)e);
+            this.parameters.Remove((ObbetecParameter)value);
         }
         #endregion
 

@@ -437,10 +437,10 @@ namespace Obbetec.Data.GarveDex
                 {
                     // Only the first row is used for the table-level values (names and key list);
                     // every row also describes one column.
-                    bool read1 = true;
+                    bool firstRow = true;
                     do
                     {
-                        if (read1)
+                        if (firstRow)
                         {
                             catalog = reader.GetString(0);
                             table_name = reader.GetString(1);
@@ -471,16 +471,16 @@ namespace Obbetec.Data.GarveDex
                             {
                                 // Keys are '|'-separated ordinals, and the loop stops at the first
                                 // empty entry. For example, "1|3|" yields 2 keys.
-                                string[] __keys = pk.Split('|');
+                                string[] keys = pk.Split('|');
                                 ObbetecDbField field2;
                                 i = 0;
-                                if (__keys.Length > 0)
+                                if (keys.Length > 0)
                                 {
-                                    for (; __keys[i] != ""; i++)
+                                    for (; keys[i] != ""; i++)
                                     {
                                         // The lookup key must be an Int16 because the columns were
                                         // stored under boxed shorts; an int key would never match.
-                                        field2 = (ObbetecDbField)columns[Convert.ChangeType(__keys[i], typeof(Int16))];
+                                        field2 = (ObbetecDbField)columns[Convert.ChangeType(keys[i], typeof(Int16))];
                                         if (field2 == null || !field2.isPrimaryKey)
                                         {
                                             read_only = true;
@@ -491,7 +491,7 @@ namespace Obbetec.Data.GarveDex
                                 }
                                 nprimary_keys = i;
                             }
-                            read1 = false;
+                            firstRow = false;
                         }
                         // Rows for columns not loaded are skipped. If such a column is not
                         // nullable, has no default and is not auto, inserts are disabled, because
