@@ -60,18 +60,15 @@ namespace Obbetec.Data.GarveDex
 			new ScdriverDLLDependency();
 			if (IntPtr.Size != 4)
 			{
-				IntPtr intPtr = Marshal.AllocHGlobal(CBulkImportFile.CBulkImportFile_GetSize_x64());
-				this.context = intPtr;
+				this.context = Marshal.AllocHGlobal(CBulkImportFile.CBulkImportFile_GetSize_x64());
 				CBulkImportFile.CBulkImportFile_ctor_x64(this.context);
 			}
 			else
 			{
-				IntPtr intPtr1 = Marshal.AllocHGlobal(CBulkImportFile.CBulkImportFile_GetSize_x86());
-				this.context = intPtr1;
+				this.context = Marshal.AllocHGlobal(CBulkImportFile.CBulkImportFile_GetSize_x86());
 				CBulkImportFile.CBulkImportFile_ctor_x86(this.context);
 			}
-			IntPtr intPtr2 = Marshal.AllocHGlobal(1024);
-			this.msg = intPtr2;
+			this.msg = Marshal.AllocHGlobal(1024);
 		}
 
 		private void OnDispose()
@@ -106,34 +103,27 @@ namespace Obbetec.Data.GarveDex
 		}
 
 		/// <summary>
-		/// Arguments reach the native call in the order table, file name, format, callback,
-		/// whatever order the locals are read in.
+		/// Arguments reach the native call in the order table, file name, format, callback.
 		/// </summary>
 		public void Import(CConnectionInternal conn, string _table, string _filename, string _format, BULK_TRANSFER_CALLBACK callback)
 		{
 			// Nesting keeps all three strings allocated until the native import returns.
-			using (UnicodeString unicodeString = new UnicodeString(_table))
+			using (UnicodeString tableString = new UnicodeString(_table))
 			{
-				using (UnicodeString unicodeString1 = new UnicodeString(_filename))
+				using (UnicodeString fileNameString = new UnicodeString(_filename))
 				{
-					using (UnicodeString unicodeString2 = new UnicodeString(_format))
+					using (UnicodeString formatString = new UnicodeString(_format))
 					{
 						using (_node_exception __node_exception = new _node_exception(this.msg))
 						{
 							_node_exception.SetExceptionHandler(__node_exception.msg);
 							if (IntPtr.Size != 4)
 							{
-								IntPtr value = unicodeString2.Value;
-								IntPtr intPtr = unicodeString1.Value;
-								IntPtr value1 = unicodeString.Value;
-								CBulkImportFile.CBulkImportFile_Import_x64(this.context, conn.context, value1, intPtr, value, callback);
+								CBulkImportFile.CBulkImportFile_Import_x64(this.context, conn.context, tableString.Value, fileNameString.Value, formatString.Value, callback);
 							}
 							else
 							{
-								IntPtr intPtr1 = unicodeString2.Value;
-								IntPtr value2 = unicodeString1.Value;
-								IntPtr value3 = unicodeString.Value;
-								CBulkImportFile.CBulkImportFile_Import_x86(this.context, conn.context, value3, value2, intPtr1, callback);
+								CBulkImportFile.CBulkImportFile_Import_x86(this.context, conn.context, tableString.Value, fileNameString.Value, formatString.Value, callback);
 							}
 							__node_exception.end_handler();
 						}

@@ -132,19 +132,16 @@ namespace Obbetec.Data.GarveDex
 			// branches on it the same way.
 			if (IntPtr.Size != 4)
 			{
-				IntPtr intPtr = Marshal.AllocHGlobal(CCommand.CCommand_GetSize_x64());
-				this.context = intPtr;
+				this.context = Marshal.AllocHGlobal(CCommand.CCommand_GetSize_x64());
 				CCommand.CCommand_ctor_x64(this.context);
 			}
 			else
 			{
-				IntPtr intPtr1 = Marshal.AllocHGlobal(CCommand.CCommand_GetSize_x86());
-				this.context = intPtr1;
+				this.context = Marshal.AllocHGlobal(CCommand.CCommand_GetSize_x86());
 				CCommand.CCommand_ctor_x86(this.context);
 			}
 			// This buffer is handed to each _node_exception created by the calls below.
-			IntPtr intPtr2 = Marshal.AllocHGlobal(1024);
-			this.msg = intPtr2;
+			this.msg = Marshal.AllocHGlobal(1024);
 		}
 
 		private void OnDispose()
@@ -195,14 +192,12 @@ namespace Obbetec.Data.GarveDex
 					_node_exception.SetExceptionHandler(__node_exception.msg);
 					if (IntPtr.Size != 4)
 					{
-						IntPtr value = unicodeString.Value;
 						// conn.context is used as the native connection as-is, with no check here.
-						CCommand.CCommand_PrepareText_x64(this.context, conn.context, value);
+						CCommand.CCommand_PrepareText_x64(this.context, conn.context, unicodeString.Value);
 					}
 					else
 					{
-						IntPtr value1 = unicodeString.Value;
-						CCommand.CCommand_PrepareText_x86(this.context, conn.context, value1);
+						CCommand.CCommand_PrepareText_x86(this.context, conn.context, unicodeString.Value);
 					}
 					__node_exception.end_handler();
 				}
@@ -218,13 +213,11 @@ namespace Obbetec.Data.GarveDex
 					_node_exception.SetExceptionHandler(__node_exception.msg);
 					if (IntPtr.Size != 4)
 					{
-						IntPtr intPtr = unicodeString.Value;
-						CCommand.CCommand_PrepareProcedure_x64(this.context, conn.context, intPtr);
+						CCommand.CCommand_PrepareProcedure_x64(this.context, conn.context, unicodeString.Value);
 					}
 					else
 					{
-						IntPtr value = unicodeString.Value;
-						CCommand.CCommand_PrepareProcedure_x86(this.context, conn.context, value);
+						CCommand.CCommand_PrepareProcedure_x86(this.context, conn.context, unicodeString.Value);
 					}
 					__node_exception.end_handler();
 				}
@@ -243,13 +236,11 @@ namespace Obbetec.Data.GarveDex
 					_node_exception.SetExceptionHandler(__node_exception.msg);
 					if (IntPtr.Size != 4)
 					{
-						IntPtr value = unicodeString.Value;
-						CCommand.CCommand_AddParameter_x64(this.context, value, direction, type, data, size);
+						CCommand.CCommand_AddParameter_x64(this.context, unicodeString.Value, direction, type, data, size);
 					}
 					else
 					{
-						IntPtr intPtr = unicodeString.Value;
-						CCommand.CCommand_AddParameter_x86(this.context, intPtr, direction, type, data, size);
+						CCommand.CCommand_AddParameter_x86(this.context, unicodeString.Value, direction, type, data, size);
 					}
 					__node_exception.end_handler();
 				}
@@ -265,13 +256,11 @@ namespace Obbetec.Data.GarveDex
 					_node_exception.SetExceptionHandler(__node_exception.msg);
 					if (IntPtr.Size != 4)
 					{
-						IntPtr value = unicodeString.Value;
-						CCommand.CCommand_AddParameter_x64(this.context, value, direction, type);
+						CCommand.CCommand_AddParameter_x64(this.context, unicodeString.Value, direction, type);
 					}
 					else
 					{
-						IntPtr intPtr = unicodeString.Value;
-						CCommand.CCommand_AddParameter_x86(this.context, intPtr, direction, type);
+						CCommand.CCommand_AddParameter_x86(this.context, unicodeString.Value, direction, type);
 					}
 					__node_exception.end_handler();
 				}
@@ -289,16 +278,12 @@ namespace Obbetec.Data.GarveDex
 					_node_exception.SetExceptionHandler(__node_exception.msg);
 					if (IntPtr.Size != 4)
 					{
-						IntPtr value = unicodeString.Value;
-						sbyte num = CCommand.CCommand_GetParameter_x64(this.context, value, ref dbtype, data, size);
 						// Any nonzero byte counts as true.
-						flag = (num == 0 ? false : true);
+						flag = CCommand.CCommand_GetParameter_x64(this.context, unicodeString.Value, ref dbtype, data, size) != 0;
 					}
 					else
 					{
-						IntPtr intPtr = unicodeString.Value;
-						sbyte num1 = CCommand.CCommand_GetParameter_x86(this.context, intPtr, ref dbtype, data, size);
-						flag = (num1 == 0 ? false : true);
+						flag = CCommand.CCommand_GetParameter_x86(this.context, unicodeString.Value, ref dbtype, data, size) != 0;
 					}
 					__node_exception.end_handler();
 				}

@@ -208,18 +208,15 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         public void Release()
         {
-            int num = this.ref_count - 1;
-            this.ref_count = num;
-            if (num == 0)
+            if (--this.ref_count == 0)
             {
                 try
                 {
                     // The enlistment is disposed and cleared before the native connection is
                     // closed.
-                    ObbetecEnlistment enlistment = this.enlistment;
-                    if (enlistment != null)
+                    if (this.enlistment != null)
                     {
-                        IDisposable disposable = enlistment as IDisposable;
+                        IDisposable disposable = this.enlistment as IDisposable;
                         if (disposable != null)
                         {
                             disposable.Dispose();
@@ -227,11 +224,9 @@ namespace Obbetec.Data.GarveDex
                         this.enlistment = null;
                     }
                     this._Close();
-                    ObbetecEmbedded embdb = this.embdb;
-                    if (embdb != null)
+                    if (this.embdb != null)
                     {
-                        ObbetecEmbedded embedded1 = embdb;
-                        ((IDisposable) embedded1).Dispose();
+                        this.embdb.Dispose();
                         this.embdb = null;
                     }
                 }
@@ -341,20 +336,20 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         public string GetVersion()
         {
-            int num = 0x80;
-            IntPtr ptr = Marshal.AllocHGlobal(num);
+            int size = 0x80;
+            IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.WriteByte(ptr, 0);
             if (IntPtr.Size == 4)
             {
-                _Version_x86(this.context, ptr, num);
+                _Version_x86(this.context, ptr, size);
             }
             else
             {
-                _Version_x64(this.context, ptr, num);
+                _Version_x64(this.context, ptr, size);
             }
-            string str = Marshal.PtrToStringAnsi(ptr);
+            string version = Marshal.PtrToStringAnsi(ptr);
             Marshal.FreeHGlobal(ptr);
-            return str;
+            return version;
         }
 
         /// <summary>
@@ -374,13 +369,11 @@ namespace Obbetec.Data.GarveDex
                     _node_exception.SetExceptionHandler(msg.msg);
                     if (IntPtr.Size == 4)
                     {
-                        IntPtr value = str.Value;
-                        _Connect_x86(this.context, value, port, priority, inst);
+                        _Connect_x86(this.context, str.Value, port, priority, inst);
                     }
                     else
                     {
-                        IntPtr ptr2 = str.Value;
-                        _Connect_x64(this.context, ptr2, port, priority, inst);
+                        _Connect_x64(this.context, str.Value, port, priority, inst);
                     }
                     msg.end_handler();
                     flag2 = true;
@@ -421,13 +414,11 @@ namespace Obbetec.Data.GarveDex
                     _node_exception.SetExceptionHandler(msg.msg);
                     if (IntPtr.Size == 4)
                     {
-                        IntPtr value = str.Value;
-                        _Execute_x86(this.context, value, IntPtr.Zero, 0);
+                        _Execute_x86(this.context, str.Value, IntPtr.Zero, 0);
                     }
                     else
                     {
-                        IntPtr ptr2 = str.Value;
-                        _Execute_x64(this.context, ptr2, IntPtr.Zero, 0);
+                        _Execute_x64(this.context, str.Value, IntPtr.Zero, 0);
                     }
                     msg.end_handler();
                     flag2 = true;
@@ -585,13 +576,11 @@ namespace Obbetec.Data.GarveDex
                     _node_exception.SetExceptionHandler(msg.msg);
                     if (IntPtr.Size == 4)
                     {
-                        IntPtr value = str.Value;
-                        _ShowDQL_x86(this.context, value, ptr, idql);
+                        _ShowDQL_x86(this.context, str.Value, ptr, idql);
                     }
                     else
                     {
-                        IntPtr ptr2 = str.Value;
-                        _ShowDQL_x64(this.context, ptr2, ptr, idql);
+                        _ShowDQL_x64(this.context, str.Value, ptr, idql);
                     }
                     _dql = Marshal.PtrToStringUni(ptr);
                     Marshal.FreeHGlobal(ptr);
@@ -625,14 +614,14 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         public void SetDatabase(ushort priority, string _database, string _username, string _password)
         {
-            UnicodeString str = new UnicodeString(_database);
+            UnicodeString database = new UnicodeString(_database);
             bool flag = false;
             try
             {
-                UnicodeString str2 = new UnicodeString(_username);
+                UnicodeString username = new UnicodeString(_username);
                 try
                 {
-                    UnicodeString str3 = new UnicodeString(_password);
+                    UnicodeString password = new UnicodeString(_password);
                     try
                     {
                         _node_exception msg = new _node_exception(this.msg);
@@ -642,17 +631,11 @@ namespace Obbetec.Data.GarveDex
                             _node_exception.SetExceptionHandler(msg.msg);
                             if (IntPtr.Size == 4)
                             {
-                                IntPtr value = str3.Value;
-                                IntPtr ptr2 = str2.Value;
-                                IntPtr ptr3 = str.Value;
-                                _SetDatabase_x86(this.context, priority, ptr3, ptr2, value);
+                                _SetDatabase_x86(this.context, priority, database.Value, username.Value, password.Value);
                             }
                             else
                             {
-                                IntPtr ptr4 = str3.Value;
-                                IntPtr ptr5 = str2.Value;
-                                IntPtr ptr6 = str.Value;
-                                _SetDatabase_x64(this.context, priority, ptr6, ptr5, ptr4);
+                                _SetDatabase_x64(this.context, priority, database.Value, username.Value, password.Value);
                             }
                             msg.end_handler();
                             flag2 = true;
@@ -668,12 +651,12 @@ namespace Obbetec.Data.GarveDex
                     }
                     finally
                     {
-                        str3.Dispose();
+                        password.Dispose();
                     }
                 }
                 finally
                 {
-                    str2.Dispose();
+                    username.Dispose();
                 }
                 flag = true;
             }
@@ -681,10 +664,10 @@ namespace Obbetec.Data.GarveDex
             {
                 if (!flag)
                 {
-                    str.Dispose();
+                    database.Dispose();
                 }
             }
-            str.Dispose();
+            database.Dispose();
         }
 
         /// <summary>

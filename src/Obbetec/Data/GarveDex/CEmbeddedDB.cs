@@ -100,18 +100,15 @@ namespace Obbetec.Data.GarveDex
 			new ObbetecDBDLLDependency().CheckEmbeddedNativeLoaded();
 			if (IntPtr.Size != 4)
 			{
-				IntPtr intPtr = Marshal.AllocHGlobal(CEmbeddedDB.CEmbeddedDB_GetSize_x64());
-				this.context = intPtr;
+				this.context = Marshal.AllocHGlobal(CEmbeddedDB.CEmbeddedDB_GetSize_x64());
 				CEmbeddedDB.CEmbeddedDB_ctor_x64(this.context, ObbetecDBDLLDependency.DllPath);
 			}
 			else
 			{
-				IntPtr intPtr1 = Marshal.AllocHGlobal(CEmbeddedDB.CEmbeddedDB_GetSize_x86());
-				this.context = intPtr1;
+				this.context = Marshal.AllocHGlobal(CEmbeddedDB.CEmbeddedDB_GetSize_x86());
 				CEmbeddedDB.CEmbeddedDB_ctor_x86(this.context, ObbetecDBDLLDependency.DllPath);
 			}
-			IntPtr intPtr2 = Marshal.AllocHGlobal(1024);
-			this.msg = intPtr2;
+			this.msg = Marshal.AllocHGlobal(1024);
 		}
 
 		/// <summary>

@@ -94,18 +94,15 @@ namespace Obbetec.Data.GarveDex
 			new ScdriverDLLDependency();
 			if (IntPtr.Size != 4)
 			{
-				IntPtr intPtr = Marshal.AllocHGlobal(CRecordset.CRecordset_GetSize_x64());
-				this.context = intPtr;
+				this.context = Marshal.AllocHGlobal(CRecordset.CRecordset_GetSize_x64());
 				CRecordset.CRecordset_ctor_x64(this.context);
 			}
 			else
 			{
-				IntPtr intPtr1 = Marshal.AllocHGlobal(CRecordset.CRecordset_GetSize_x86());
-				this.context = intPtr1;
+				this.context = Marshal.AllocHGlobal(CRecordset.CRecordset_GetSize_x86());
 				CRecordset.CRecordset_ctor_x86(this.context);
 			}
-			IntPtr intPtr2 = Marshal.AllocHGlobal(1024);
-			this.msg = intPtr2;
+			this.msg = Marshal.AllocHGlobal(1024);
 		}
 
 		/// <summary>
@@ -146,8 +143,7 @@ namespace Obbetec.Data.GarveDex
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsEOF()
 		{
-			sbyte num = (IntPtr.Size != 4 ? CRecordset.CRecordset_IsEOF_x64(this.context) : CRecordset.CRecordset_IsEOF_x86(this.context));
-			return num != 0;
+			return (IntPtr.Size != 4 ? CRecordset.CRecordset_IsEOF_x64(this.context) : CRecordset.CRecordset_IsEOF_x86(this.context)) != 0;
 		}
 
 		public void Next()

@@ -8,8 +8,7 @@ namespace Obbetec.Data.GarveDex
         public ConnectionWrapper(ObbetecCommand _command)
         {
             // A normal, unpinned handle keeps the command alive while native code holds it.
-            GCHandle hndl = GCHandle.Alloc(_command);
-            this.command = hndl;
+            this.command = GCHandle.Alloc(_command);
         }
     }
 }

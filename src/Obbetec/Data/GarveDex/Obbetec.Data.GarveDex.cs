@@ -20,8 +20,7 @@ namespace Obbetec.Data.GarveDex
 			// A null string yields a zero pointer, which Value returns as is and ReleaseMem skips.
 			if (str != null)
 			{
-				var hg = Marshal.StringToHGlobalAnsi(str);
-				pch = hg;
+				pch = Marshal.StringToHGlobalAnsi(str);
 			}
 			else
 			{
@@ -92,8 +91,7 @@ namespace Obbetec.Data.GarveDex
 	{
 		public UnicodeString(string str)
 		{
-			var hg = Marshal.StringToHGlobalUni(str);
-			pch = hg;
+			pch = Marshal.StringToHGlobalUni(str);
 		}
 
 		~UnicodeString()
@@ -358,9 +356,8 @@ namespace Obbetec.Data.GarveDex
 				resName = "Obbetec.Data.ObbetecEmbeddedDBNative.x64.dll";
 
 			var fileName = Path.Combine(workDir, resName);
-			string temp_fileName = fileName;
 
-			if (!File.Exists(temp_fileName) || !MatchesResource(temp_fileName, resName))
+			if (!File.Exists(fileName) || !MatchesResource(fileName, resName))
 			{
 				input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName);
 				try
@@ -370,7 +367,7 @@ namespace Obbetec.Data.GarveDex
 					System.Security.AccessControl.FileSystemAccessRule rule = new System.Security.AccessControl.FileSystemAccessRule(everyone, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow);
 					sec.AddAccessRule(rule);
 
-					using (var output = File.Create(temp_fileName, 1024, FileOptions.None, sec))
+					using (var output = File.Create(fileName, 1024, FileOptions.None, sec))
 					{
 						int bufferSize = 1024 * 1024;
 						b = new byte[1024 * 1024];
@@ -392,7 +389,7 @@ namespace Obbetec.Data.GarveDex
 
 			// DllPath holds an unmanaged UTF-16 copy of the path, not a module handle. It stays
 			// zero when the file does not match the resource.
-			if (MatchesResource(temp_fileName, resName))
+			if (MatchesResource(fileName, resName))
 				DllPath = Marshal.StringToHGlobalUni(fileName);
 		}
 	}

@@ -439,12 +439,9 @@ namespace Obbetec.Data.GarveDex
                     if (String.Compare (Host, String.Empty) == 0)
                         throw new InvalidOperationException ("Host is not defined. Unable to connect.");
 
-                    int connPort = Port;
-                    int connInstance = Instance;
-
                     try{
                         sdkConnection.Connect (
-                            host, connPort, priority, connInstance);
+                            host, Port, priority, Instance);
 
                         // The state is set to Open before enlisting because enlistment may need an
                         // open connection. If enlistment throws a ServerException, the catch block
@@ -935,9 +932,7 @@ namespace Obbetec.Data.GarveDex
                 whereClause += whereRestrictions;
             }
             if (whereClause.Length > 0) {
-                String stmt0 = commandText + " WHERE ";
-                commandText = stmt0;
-                commandText = stmt0 + whereClause;
+                commandText += " WHERE " + whereClause;
             }
         }
 
@@ -1026,45 +1021,34 @@ namespace Obbetec.Data.GarveDex
                 embdb_path = paramValue;
             }
             else if (IsKey (paramKey, "Max Buffer Size")){ 
-                int value0;
                 // The value appears to be treated as a byte count divided by 8, with a floor of
                 // 3000 pages. For example, 80000 gives 10000 pages, while 8000 gives 1000, which
                 // is below the floor, so the result is 3000. A non-numeric value throws
                 // FormatException directly.
                 if (Convert.ToInt32 (paramValue)/8 > 3000)
-                    value0 = Convert.ToInt32 (paramValue)/8;
+                    embdb_pages = Convert.ToInt32 (paramValue)/8;
                 else
-                    value0 = 3000;
-
-                embdb_pages = value0;
+                    embdb_pages = 3000;
             }
             else if (IsKey (paramKey, "Max Pages")){
-                int value1;
                 if (Convert.ToInt32 (paramValue) != 0)
-                    value1 = Convert.ToInt32 (paramValue);
+                    embdb_pages = Convert.ToInt32 (paramValue);
                 else
-                    value1 = 3000;
-
-                embdb_pages = value1;
+                    embdb_pages = 3000;
             }
             else if (IsKey (paramKey, "Max Connections")){ 
-                int value2;
                 // A value of 0 becomes 1 connection, while omitting the key keeps the reset value
                 // of 8.
                 if (Convert.ToInt32 (paramValue) != 0)
-                    value2 = Convert.ToInt32 (paramValue);
+                    embdb_conn = Convert.ToInt32 (paramValue);
                 else
-                    value2 = 1;
-
-                embdb_conn = value2;
+                    embdb_conn = 1;
             }
             else if (IsKey (paramKey, "Max Locks")){ 
                 embdb_locks = Convert.ToInt32 (paramValue);
             }
             else if (IsKey (paramKey, "Open Mode")){ 
-                int value3 = (String.Compare (paramValue, "exclusive", true) == 0) ? 1 : 0;
-
-                embdb_mode = value3;
+                embdb_mode = (String.Compare (paramValue, "exclusive", true) == 0) ? 1 : 0;
             }
             else {
                 throw new InvalidConnectionString ();
@@ -1093,17 +1077,15 @@ namespace Obbetec.Data.GarveDex
             embdb_mode = 0;
 
             /* Rebuild SDK connection object*/
-            CConnectionInternal sc0 = sdkConnection;
-            if (sc0 != null) {
-                sc0.Release ();
+            if (sdkConnection != null) {
+                sdkConnection.Release ();
                 sdkConnection = null;
             }
 
-            CConnectionInternal sc1 = new CConnectionInternal();
-            sdkConnection = sc1;
+            sdkConnection = new CConnectionInternal();
             // The new native object starts owned by this instance through its reference count,
             // which the Release calls in Close and Dispose later balance.
-            sc1.ref_count = sc1.ref_count + 1;
+            sdkConnection.ref_count = sdkConnection.ref_count + 1;
         }
 
         private int GetIntParameterValue (string value) 

@@ -16,13 +16,11 @@ namespace Obbetec.Data.GarveDex
 
         public ObbetecConnectionStringBuilder()
         {
-            Hashtable properties = new Hashtable();
-
-            _properties = properties;
+            _properties = new Hashtable();
 
             // Fills the property table used for designer support; it runs after _properties is
             // set.
-            GetProperties(properties);
+            GetProperties(_properties);
         }
 
         [Browsable(true)]

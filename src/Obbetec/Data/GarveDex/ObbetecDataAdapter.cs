@@ -26,10 +26,9 @@ namespace Obbetec.Data.GarveDex
                 // A new select command invalidates any builder made from the old one, so it is
                 // disposed and cleared before the swap, with the commands of the adapter, which the
                 // next update builds again for the new select command.
-                IDisposable builder = (IDisposable)this.builder;
-                if (builder != null)
+                if (this.builder != null)
                 {
-                    builder.Dispose();
+                    this.builder.Dispose();
                     this.InsertCommand = null;
                     this.DeleteCommand = null;
                     this.UpdateCommand = null;
@@ -87,8 +86,7 @@ namespace Obbetec.Data.GarveDex
             {
                 // The connection built here is owned by the command; disposing the adapter
                 // disposes the command.
-                ObbetecCommand command = new ObbetecCommand(selectCommandText, new ObbetecConnection(connectionString));
-                this.SelectCommand = command;
+                this.SelectCommand = new ObbetecCommand(selectCommandText, new ObbetecConnection(connectionString));
                 flag = true;
             }
             finally
@@ -124,21 +122,16 @@ namespace Obbetec.Data.GarveDex
             {
                 try
                 {
-                    IDisposable selectCommand = (IDisposable)this.SelectCommand;
-                    if (selectCommand != null)
-                        selectCommand.Dispose();
-                    IDisposable insertCommand = (IDisposable)this.InsertCommand;
-                    if (insertCommand != null)
-                        insertCommand.Dispose();
-                    IDisposable deleteCommand = (IDisposable)this.DeleteCommand;
-                    if (deleteCommand != null)
-                        deleteCommand.Dispose();
-                    IDisposable updateCommand = (IDisposable)this.UpdateCommand;
-                    if (updateCommand != null)
-                        updateCommand.Dispose();
-                    IDisposable builder = (IDisposable)this.builder;
-                    if (builder != null)
-                        builder.Dispose();
+                    if (this.SelectCommand != null)
+                        this.SelectCommand.Dispose();
+                    if (this.InsertCommand != null)
+                        this.InsertCommand.Dispose();
+                    if (this.DeleteCommand != null)
+                        this.DeleteCommand.Dispose();
+                    if (this.UpdateCommand != null)
+                        this.UpdateCommand.Dispose();
+                    if (this.builder != null)
+                        this.builder.Dispose();
                 }
                 finally
                 {
@@ -309,11 +302,10 @@ namespace Obbetec.Data.GarveDex
             // skipped.
             if (args.StatementType == StatementType.Delete || args.Status == UpdateStatus.ErrorsOccurred)
                 return;
-            DataRow row = args.Row;
             ObbetecCommand command = (ObbetecCommand)args.Command;
             // Copies values back into the row and then clears the parameters, so the next row
             // starts from empty parameters.
-            command.UpdateRow(row);
+            command.UpdateRow(args.Row);
             command.ResetParameters();
         }
 

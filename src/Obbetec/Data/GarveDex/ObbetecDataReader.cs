@@ -90,16 +90,14 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         private void ReleaseResources()
         {
-            CConnectionInternal connInternal = this.connection;
-            if (connInternal != null)
+            if (this.connection != null)
             {
-                connInternal.Release();
+                this.connection.Release();
                 this.connection = null;
             }
-            CRecordset recordset = this.recordset;
-            if (recordset != null)
+            if (this.recordset != null)
             {
-                recordset.Dispose();
+                this.recordset.Dispose();
                 this.recordset = null;
             }
             if (this.buffer != IntPtr.Zero)
@@ -127,27 +125,20 @@ namespace Obbetec.Data.GarveDex
                     DataRow row = schemaTable.NewRow();
                     row[SchemaTableColumn.AllowDBNull] = field.isNullable ? "True" : "False";
                     row[SchemaTableColumn.BaseColumnName] = field.baseName;
-                    ulong tableOrdinal = (ulong)field.tableOrdinal;
                     // Runs one query on this reader's connection for every column, so the
                     // connection must still be open when this is called.
-                    row[SchemaTableColumn.BaseTableName] = this.GetBaseTableName((long)tableOrdinal);
+                    row[SchemaTableColumn.BaseTableName] = this.GetBaseTableName(field.tableOrdinal);
                     row[SchemaTableColumn.ColumnName] = field.fieldName;
-                    short num1 = (short)field.ordinal;
-                    row[SchemaTableColumn.ColumnOrdinal] = num1;
-                    int fieldSize = field.fieldSize;
-                    row[SchemaTableColumn.ColumnSize] = (object)fieldSize;
-                    Type dataType = field.dataType;
-                    row[SchemaTableColumn.DataType] = (object)dataType;
-                    string fieldName2 = field.fieldName;
+                    row[SchemaTableColumn.ColumnOrdinal] = (short)field.ordinal;
+                    row[SchemaTableColumn.ColumnSize] = field.fieldSize;
+                    row[SchemaTableColumn.DataType] = field.dataType;
                     // A column counts as aliased when its result name differs from its base name.
-                    row[SchemaTableColumn.IsAliased] = !(field.baseName != fieldName2) ? "False" : "True";
+                    row[SchemaTableColumn.IsAliased] = field.baseName != field.fieldName ? "True" : "False";
                     row[SchemaTableColumn.IsKey] = field.isPrimaryKey ? "True" : "False";
                     row[SchemaTableColumn.IsLong] = field.obbetecDataType != ObbetecDbType.Blob ? "False" : "True";
                     row[SchemaTableColumn.IsUnique] = field.isPrimaryKey ? "True" : "False";
-                    ObbetecDbType obbetecDataType1 = field.obbetecDataType;
-                    row[SchemaTableColumn.NonVersionedProviderType] = (object)obbetecDataType1;
-                    ObbetecDbType obbetecDataType2 = field.obbetecDataType;
-                    row[SchemaTableColumn.ProviderType] = (object)obbetecDataType2;
+                    row[SchemaTableColumn.NonVersionedProviderType] = field.obbetecDataType;
+                    row[SchemaTableColumn.ProviderType] = field.obbetecDataType;
                     schemaTable.Rows.Add(row);
                 }
                 schemaTable.EndLoadData();
@@ -614,16 +605,14 @@ namespace Obbetec.Data.GarveDex
             if (this.isClosed)
                 return;
             this.isClosed = true;
-            CConnectionInternal connInternal = this.connection;
-            if (connInternal != null)
+            if (this.connection != null)
             {
-                connInternal.Release();
+                this.connection.Release();
                 this.connection = null;
             }
-            CRecordset recordset = this.recordset;
-            if (recordset != null)
+            if (this.recordset != null)
             {
-                recordset.Dispose();
+                this.recordset.Dispose();
                 this.recordset = null;
             }
             this.ReleaseResources();
@@ -653,12 +642,9 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         public override System.Collections.IEnumerator GetEnumerator()
         {
-            DbEnumerator dbEnumerator = this.dbEnumerator;
-            if (dbEnumerator != null)
-                return (System.Collections.IEnumerator)dbEnumerator;
-            DbEnumerator enumerator = new DbEnumerator(this, true);
-            this.dbEnumerator = enumerator;
-            return (System.Collections.IEnumerator)enumerator;
+            if (this.dbEnumerator == null)
+                this.dbEnumerator = new DbEnumerator(this, true);
+            return this.dbEnumerator;
         }
 
         /// <summary>
@@ -689,8 +675,7 @@ namespace Obbetec.Data.GarveDex
                         // every field is read fresh into it.
                         if (fieldSize > this.buffsize) {
                             Marshal.FreeHGlobal(this.buffer);
-                            IntPtr newBuffer = Marshal.AllocHGlobal(fieldSize);
-                            this.buffer = newBuffer;
+                            this.buffer = Marshal.AllocHGlobal(fieldSize);
                             this.buffsize = fieldSize;
                         }
                         // ReadField takes the size by reference and may change it. The stored
@@ -714,8 +699,7 @@ namespace Obbetec.Data.GarveDex
                             // The native value is an OLE Automation date: days since 30 Dec 1899,
                             // with the fraction as time of day. For example, 1.5 becomes 31 Dec
                             // 1899 12:00.
-                            DateTime dateTime = DateTime.FromOADate((double)Marshal.PtrToStructure(this.buffer, typeof (double)));
-                            this.fields[index].value = (object)dateTime;
+                            this.fields[index].value = DateTime.FromOADate((double)Marshal.PtrToStructure(this.buffer, typeof (double)));
                         }
                         else if (dataType == typeof (string) && (obbetecDataType == ObbetecDbType.VarChar || obbetecDataType == ObbetecDbType.Text))
                             this.fields[index].value = (object)Marshal.PtrToStringAnsi(this.buffer);

@@ -176,11 +176,9 @@ namespace Obbetec.Data.GarveDex
                 ((ObbetecDataAdapter)adapter).RowUpdating -= rowUpdatingHandler;
                 return;
             }
-            ObbetecRowUpdatingEventHandler del = new ObbetecRowUpdatingEventHandler(RowUpdatingHandler);
+            rowUpdatingHandler = new ObbetecRowUpdatingEventHandler(RowUpdatingHandler);
 
-            rowUpdatingHandler = del;
-
-            ((ObbetecDataAdapter)adapter).RowUpdating += del;
+            ((ObbetecDataAdapter)adapter).RowUpdating += rowUpdatingHandler;
         }
 
         private void InternalConstruction(ObbetecDataAdapter adapter)

@@ -68,11 +68,10 @@ namespace Obbetec.Data.GarveDex
         {
             if (disposing)
             {
-                CEmbeddedDB embedded = this.sdkEmbedded;
-                if (embedded != null)
+                if (this.sdkEmbedded != null)
                 {
-                    ((IDisposable)embedded).Dispose();
-                    this.sdkEmbedded = (CEmbeddedDB)null;
+                    this.sdkEmbedded.Dispose();
+                    this.sdkEmbedded = null;
                 }
                 // The finalizer call is also made in the public Dispose; calling it twice has no
                 // further effect.
@@ -80,11 +79,10 @@ namespace Obbetec.Data.GarveDex
             }
             else
             {
-                CEmbeddedDB embedded = this.sdkEmbedded;
-                if (embedded != null)
+                if (this.sdkEmbedded != null)
                 {
-                    ((IDisposable)embedded).Dispose();
-                    this.sdkEmbedded = (CEmbeddedDB)null;
+                    this.sdkEmbedded.Dispose();
+                    this.sdkEmbedded = null;
                 }
             }
         }

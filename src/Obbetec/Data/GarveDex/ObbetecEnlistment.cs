@@ -40,12 +40,11 @@ namespace Obbetec.Data.GarveDex
             }
             finally
             {
-                CConnectionInternal cconnectionInternal = this.conn;
-                IDisposable disposable = cconnectionInternal.enlistment as IDisposable;
+                IDisposable disposable = this.conn.enlistment as IDisposable;
                 if (disposable != null)
                     disposable.Dispose();
-                cconnectionInternal.enlistment = null;
-                cconnectionInternal.Release();
+                this.conn.enlistment = null;
+                this.conn.Release();
             }
         }
 
@@ -69,12 +68,11 @@ namespace Obbetec.Data.GarveDex
             }
             finally
             {
-                CConnectionInternal cconnectionInternal = this.conn;
-                IDisposable disposable = cconnectionInternal.enlistment as IDisposable;
+                IDisposable disposable = this.conn.enlistment as IDisposable;
                 if (disposable != null)
                     disposable.Dispose();
-                cconnectionInternal.enlistment = null;
-                cconnectionInternal.Release();
+                this.conn.enlistment = null;
+                this.conn.Release();
             }
         }
     }

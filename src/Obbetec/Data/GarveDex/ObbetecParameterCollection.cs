@@ -146,7 +146,6 @@ namespace Obbetec.Data.GarveDex
                 throw new IndexOutOfRangeException("The specified index does not exist.");
             else
             {
-                ObbetecParameter param = this[index];
                 this.parameters.RemoveAt(index);
             }
         }

@@ -30,10 +30,9 @@ namespace Obbetec.Data.GarveDex
             bool flag = false;
             try
             {
-                CConnectionInternal conn = this.connection;
-                this.originalState = conn.state;
+                this.originalState = this.connection.state;
                 // Every transaction adds one reference; Release in Dispose gives it back.
-                conn.ref_count = conn.ref_count + 1;
+                this.connection.ref_count = this.connection.ref_count + 1;
                 flag = true;
             }
             finally
@@ -73,10 +72,9 @@ namespace Obbetec.Data.GarveDex
 
         private void Release()
         {
-            CConnectionInternal cconnectionInternal = this.connection;
-            if (cconnectionInternal == null)
+            if (this.connection == null)
                 return;
-            cconnectionInternal.Release();
+            this.connection.Release();
             // Cleared so a second Dispose does not release twice.
             this.connection = (CConnectionInternal)null;
         }

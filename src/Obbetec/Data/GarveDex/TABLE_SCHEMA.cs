@@ -117,28 +117,18 @@ namespace Obbetec.Data.GarveDex
                         // scope_identity() after the insert.
                         if (parameter._Direction == ParameterDirection.Output)
                         {
-                            short scale, precision;
-                            ObbetecDbType obbetecType;
-                            scale = field.scale;
-                            precision = field.precision;
-                            obbetecType = field.obbetecDataType;
                             sqlCommand += String.Format("\nDECLARE @p{0}{1} {2}\nSET @p{0}{1}=scope_identity()\n",
                                                         table_id, i,
-                                                        TypeConverter.GetObbetecDBType(obbetecType, precision, scale));
+                                                        TypeConverter.GetObbetecDBType(field.obbetecDataType, field.precision, field.scale));
                         }
                     }
                     else
                     {
                         // A column left to its default is declared and read back through last_row
                         // on its base name.
-                        short scale, precision;
-                        ObbetecDbType obbetecType;
-                        scale = field.scale;
-                        precision = field.precision;
-                        obbetecType = field.obbetecDataType;
                         sqlCommand += String.Format("\nDECLARE @p{0}{1} {3}\nSET @p{0}{1}=last_row({2})\n",
                                                     table_id, i, field.baseName,
-                                                    TypeConverter.GetObbetecDBType(obbetecType, precision, scale));
+                                                    TypeConverter.GetObbetecDBType(field.obbetecDataType, field.precision, field.scale));
                     }
                 }
                 // The batch holds the INSERT followed by the DECLARE/SET read-backs.
@@ -244,8 +234,7 @@ namespace Obbetec.Data.GarveDex
                     param = new ObbetecParameter();
                     // Post-increment, so the name uses the same number that the WHERE text was
                     // built with. Numbering counts key columns only, starting at 0.
-                    int orderimg = i++;
-                    param.ParameterName = String.Format("p{0}{1}", table_id, orderimg);
+                    param.ParameterName = String.Format("p{0}{1}", table_id, i++);
                     param.ObbetecType = field.obbetecDataType;
                     param.Direction = ParameterDirection.Input;
                     param.SourceColumn = field.fieldName;
@@ -354,9 +343,8 @@ namespace Obbetec.Data.GarveDex
                     i++;
                 }
             }
-            string col = "\n";
             SQL = SQL + sqlSet + sqlWhere +
-                  col + selectLastRows + col;
+                  "\n" + selectLastRows + "\n";
             command.Connection = conn;
             command.CommandText += SQL;
 
