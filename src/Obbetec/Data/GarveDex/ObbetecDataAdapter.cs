@@ -33,8 +33,8 @@ namespace Obbetec.Data.GarveDex
                     this.DeleteCommand = null;
                     this.UpdateCommand = null;
                 }
-                this.builder = (ObbetecCommandBuilder)null;
-                base.SelectCommand = (DbCommand)value;
+                this.builder = null;
+                base.SelectCommand = value;
             }
         }
 
@@ -46,7 +46,7 @@ namespace Obbetec.Data.GarveDex
             }
             set
             {
-                base.DeleteCommand = (DbCommand)value;
+                base.DeleteCommand = value;
             }
         }
 
@@ -58,7 +58,7 @@ namespace Obbetec.Data.GarveDex
             }
             set
             {
-                base.InsertCommand = (DbCommand)value;
+                base.InsertCommand = value;
             }
         }
 
@@ -247,19 +247,19 @@ namespace Obbetec.Data.GarveDex
                 return;
             if (this.builder == null)
                 this.builder = new ObbetecCommandBuilder(this.SelectCommand);
-            this.UpdateCommand = (DbCommand)this.builder.MakeUpdateCommand();
+            this.UpdateCommand = this.builder.MakeUpdateCommand();
         }
 
         protected override void OnRowUpdating(RowUpdatingEventArgs args)
         {
             ObbetecRowUpdatingEventHandler handler = (ObbetecRowUpdatingEventHandler)this.Events[ObbetecDataAdapter.EventRowUpdating];
             if (handler != null)
-                handler((object)this, (ObbetecRowUpdatingEventArgs)args);
+                handler(this, (ObbetecRowUpdatingEventArgs)args);
         }
 
         protected override RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping)
         {
-            return (RowUpdatingEventArgs)new ObbetecRowUpdatingEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
+            return new ObbetecRowUpdatingEventArgs(dataRow, command, statementType, tableMapping);
         }
 
         /// <summary>
@@ -273,11 +273,11 @@ namespace Obbetec.Data.GarveDex
         {
             add
             {
-                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdating, (Delegate)value);
+                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdating, value);
             }
             remove
             {
-                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdating, (Delegate)value);
+                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdating, value);
             }
         }
 
@@ -285,11 +285,11 @@ namespace Obbetec.Data.GarveDex
         {
             add
             {
-                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdated, (Delegate)value);
+                this.Events.AddHandler(ObbetecDataAdapter.EventRowUpdated, value);
             }
             remove
             {
-                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdated, (Delegate)value);
+                this.Events.RemoveHandler(ObbetecDataAdapter.EventRowUpdated, value);
             }
         }
 
@@ -297,7 +297,7 @@ namespace Obbetec.Data.GarveDex
         {
             ObbetecRowUpdatedEventHandler handler = (ObbetecRowUpdatedEventHandler)this.Events[ObbetecDataAdapter.EventRowUpdated];
             if (handler != null)
-                handler((object)this, (ObbetecRowUpdatedEventArgs)args);
+                handler(this, (ObbetecRowUpdatedEventArgs)args);
             // Deleted rows and rows whose update failed have nothing to read back, so they are
             // skipped.
             if (args.StatementType == StatementType.Delete || args.Status == UpdateStatus.ErrorsOccurred)
@@ -311,7 +311,7 @@ namespace Obbetec.Data.GarveDex
 
         protected override RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping)
         {
-            return (RowUpdatedEventArgs)new ObbetecRowUpdatedEventArgs(dataRow, (IDbCommand)command, statementType, tableMapping);
+            return new ObbetecRowUpdatedEventArgs(dataRow, command, statementType, tableMapping);
         }
     }
 }

@@ -457,7 +457,7 @@ namespace Obbetec.Data.GarveDex
         {
             CheckIndex(i);
             if (buffer == null)
-                return (long)this.fields[i].fieldSize;
+                return this.fields[i].fieldSize;
             byte[] bytes = (byte[])this.fields[i].value;
             long written = 0L;
             int index = 0;
@@ -468,7 +468,7 @@ namespace Obbetec.Data.GarveDex
                 while (true)
                 {
                     long target = written + bufferOffset;
-                    if (target < (long)buffer.Length && source < bytes.Length)
+                    if (target < buffer.Length && source < bytes.Length)
                     {
                         buffer[(int)target] = bytes[source];
                         ++copied;
@@ -499,7 +499,7 @@ namespace Obbetec.Data.GarveDex
         {
             this.CheckIndex(i);
             if (buffer == null)
-                return (long)this.fields[i].fieldSize;
+                return this.fields[i].fieldSize;
             char[] chars = this.fields[i].value as char[] ?? Convert.ToString(this.fields[i].value).ToCharArray();
             long written = 0L;
             int index = 0;
@@ -510,7 +510,7 @@ namespace Obbetec.Data.GarveDex
                 while (true)
                 {
                     long target = written + bufferOffset;
-                    if (target < (long)buffer.Length && source < chars.Length)
+                    if (target < buffer.Length && source < chars.Length)
                     {
                         buffer[(int)target] = chars[source];
                         ++copied;
@@ -569,7 +569,7 @@ namespace Obbetec.Data.GarveDex
         public override string GetString(int i)
         {
             this.CheckIndex(i);
-            return (string)Convert.ToString(this.fields[i].value);
+            return Convert.ToString(this.fields[i].value);
         }
 
         public override decimal GetDecimal(int i)
@@ -657,14 +657,14 @@ namespace Obbetec.Data.GarveDex
         {
             // This must be cleared before the reads. Otherwise a message left from an earlier call
             // would be raised again as an error for this row.
-            Marshal.WriteByte(this.connection.msg, (byte)0);
+            Marshal.WriteByte(this.connection.msg, 0);
             _node_exception.SetExceptionHandler(this.connection.msg);
             try {
                 int index = 0;
                 while (index < this.fieldCount) {
                     FIELD_INFO fx = this.fields[index].fieldInfo;
                     CheckIndex(index);
-                    this.fields[index].value = (object)null;
+                    this.fields[index].value = null;
                     int fieldSize = fx.GetFieldSize();
                     // A reported size of zero marks the column as null for this row. Its value
                     // stays null and isNull is set instead.
@@ -686,11 +686,11 @@ namespace Obbetec.Data.GarveDex
                         Type dataType = this.fields[index].dataType;
                         ObbetecDbType obbetecDataType = this.fields[index].obbetecDataType;
                         if (dataType == typeof (short))
-                            this.fields[index].value = (object)Marshal.ReadInt16(this.buffer);
+                            this.fields[index].value = Marshal.ReadInt16(this.buffer);
                         else if (dataType == typeof (int))
-                            this.fields[index].value = (object)Marshal.ReadInt32(this.buffer);
+                            this.fields[index].value = Marshal.ReadInt32(this.buffer);
                         else if (dataType == typeof (long))
-                            this.fields[index].value = (object)Marshal.ReadInt64(this.buffer);
+                            this.fields[index].value = Marshal.ReadInt64(this.buffer);
                         else if (dataType == typeof (double))
                             this.fields[index].value = Marshal.PtrToStructure(this.buffer, typeof (double));
                         else if (dataType == typeof (float))
@@ -702,15 +702,15 @@ namespace Obbetec.Data.GarveDex
                             this.fields[index].value = DateTime.FromOADate((double)Marshal.PtrToStructure(this.buffer, typeof (double)));
                         }
                         else if (dataType == typeof (string) && (obbetecDataType == ObbetecDbType.VarChar || obbetecDataType == ObbetecDbType.Text))
-                            this.fields[index].value = (object)Marshal.PtrToStringAnsi(this.buffer);
+                            this.fields[index].value = Marshal.PtrToStringAnsi(this.buffer);
                         else if (dataType == typeof (string) && (obbetecDataType == ObbetecDbType.NVarChar || obbetecDataType == ObbetecDbType.NText))
-                            this.fields[index].value = (object)Marshal.PtrToStringUni(this.buffer);
+                            this.fields[index].value = Marshal.PtrToStringUni(this.buffer);
                         else if (dataType == typeof (System.Array))
                             this.fields[index].value = this.ReadArrayField(this.buffer, this.fields[index].fieldSize);
                         else if (dataType == typeof (System.Guid))
-                            this.fields[index].value = (object)this.ReadGuidField(this.buffer, this.fields[index].fieldSize);
+                            this.fields[index].value = this.ReadGuidField(this.buffer, this.fields[index].fieldSize);
                         else if (dataType == typeof (bool))
-                            this.fields[index].value = (object)(Marshal.ReadByte(this.buffer) != 0);
+                            this.fields[index].value = Marshal.ReadByte(this.buffer) != 0;
                         else if (dataType == typeof (Decimal)) {
                             bool negative = false;
                             int precision = this.fields[index].precision;
@@ -727,7 +727,7 @@ namespace Obbetec.Data.GarveDex
                                     high = ~high;
                                     low = (ulong)-(long)low;
                                 }
-                                this.fields[index].value = (object)new Decimal((int)low, (int)(low >> 32), high, negative, (byte)this.fields[index].scale);
+                                this.fields[index].value = new Decimal((int)low, (int)(low >> 32), high, negative, (byte)this.fields[index].scale);
                             } else {
                                 long number;
                                 // Up to 18 digits, the storage width follows the precision: up to
@@ -735,9 +735,9 @@ namespace Obbetec.Data.GarveDex
                                 // integer is unscaled. For example, -12345 with scale 2 becomes
                                 // -123.45.
                                 if (precision <= 2)
-                                    number = (long)Marshal.ReadInt16(this.buffer);
+                                    number = Marshal.ReadInt16(this.buffer);
                                 else if (precision <= 9)
-                                    number = (long)Marshal.ReadInt32(this.buffer);
+                                    number = Marshal.ReadInt32(this.buffer);
                                 else
                                     number = Marshal.ReadInt64(this.buffer);
                                 // Decimal takes a magnitude plus a sign flag, so the sign is split
@@ -746,7 +746,7 @@ namespace Obbetec.Data.GarveDex
                                     negative = true;
                                     number = -number;
                                 }
-                                this.fields[index].value = (object)new Decimal((int)number, (int)(number >> 32), 0, negative, (byte)this.fields[index].scale);
+                                this.fields[index].value = new Decimal((int)number, (int)(number >> 32), 0, negative, (byte)this.fields[index].scale);
                             }
                         }
                     } else
@@ -759,14 +759,14 @@ namespace Obbetec.Data.GarveDex
             } finally {
                 // The message is read as UTF-16 from the same buffer whose first byte acts as the
                 // error flag.
-                if (Marshal.ReadByte(this.connection.msg) != (byte) 0)
+                if (Marshal.ReadByte(this.connection.msg) != 0)
                     throw new ServerException(Marshal.PtrToStringUni(this.connection.msg));
             }
         }
 
         private byte[] ReadArrayField(IntPtr data, int size)
         {
-            byte[] destination = (byte[])Array.CreateInstance(typeof(byte), size);
+            byte[] destination = new byte[size];
             Marshal.Copy(data, destination, 0, size);
             return destination;
         }
@@ -829,7 +829,7 @@ namespace Obbetec.Data.GarveDex
             this.mempages = memPages;
             this.diskpages = diskPages;
             this.cpu_time = cpuTime;
-            this.fields = (ObbetecDbField[])Array.CreateInstance(typeof(ObbetecDbField), this.fieldCount);
+            this.fields = new ObbetecDbField[this.fieldCount];
             for (index = 0; index < this.fieldCount; ++index)
             {
                 FIELD_INFO fx = this.recordset.GetFieldInfo(index);
@@ -837,7 +837,7 @@ namespace Obbetec.Data.GarveDex
                 // Only fields with bit 0x2 of the visibility mask clear count toward
                 // VisibleFieldCount. All fields, hidden or not, still go into the fields array by
                 // ordinal.
-                if (((int)visibilityMask & 2) == 0)
+                if ((visibilityMask & 2) == 0)
                     ++this.visibleFieldCount;
                 this.fields[index] = new ObbetecDbField(fx, visibilityMask);
             }

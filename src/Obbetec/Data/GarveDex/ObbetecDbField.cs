@@ -22,7 +22,7 @@ namespace Obbetec.Data.GarveDex
 
         public UnsupportedDataType(int dbType)
         {
-            this.message = string.Format("Unsuported db type {0}", (object)dbType);
+            this.message = string.Format("Unsuported db type {0}", dbType);
         }
     }
 
@@ -255,8 +255,8 @@ namespace Obbetec.Data.GarveDex
             this.fieldName = field.GetName();
             // ReadDbSchema replaces the base name with the table column's when it reads one.
             this.baseName = this.fieldName;
-            this.isPrimaryKey = ((int)vmask & 4) >> 2 != 0;
-            this.isPartitionField = ((int)vmask & 8) >> 3 != 0;
+            this.isPrimaryKey = (vmask & 4) >> 2 != 0;
+            this.isPartitionField = (vmask & 8) >> 3 != 0;
             this.ordinal = this.fieldInfo.GetId();
             this.tableOrdinal = (int)this.fieldInfo.GetTableId();
             this.visible = ((byte)~vmask >> 1 & 1) != 0;

@@ -75,7 +75,7 @@ namespace Obbetec.Data.GarveDex
                 }
                 // The finalizer call is also made in the public Dispose; calling it twice has no
                 // further effect.
-                GC.SuppressFinalize((object)this);
+                GC.SuppressFinalize(this);
             }
             else
             {
@@ -167,7 +167,7 @@ namespace Obbetec.Data.GarveDex
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Obbetec.Data.GarveDex
             this.scope = _scope;
             this.conn = _cnn;
             // Volatile enlistment: no recovery; Prepare always votes yes.
-            this.scope.EnlistVolatile((IEnlistmentNotification)this, EnlistmentOptions.None);
+            this.scope.EnlistVolatile(this, EnlistmentOptions.None);
         }
 
         public void Cleanup(CConnectionInternal conn)

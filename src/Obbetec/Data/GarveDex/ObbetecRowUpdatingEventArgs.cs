@@ -15,7 +15,7 @@ namespace Obbetec.Data.GarveDex
             }
             set
             {
-                base.Command = (IDbCommand)value;
+                base.Command = value;
             }
         }
 

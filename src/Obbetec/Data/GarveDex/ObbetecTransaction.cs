@@ -76,7 +76,7 @@ namespace Obbetec.Data.GarveDex
                 return;
             this.connection.Release();
             // Cleared so a second Dispose does not release twice.
-            this.connection = (CConnectionInternal)null;
+            this.connection = null;
         }
 
         public override void Commit()
@@ -96,7 +96,7 @@ namespace Obbetec.Data.GarveDex
             get
             {
                 // Always null; callers cannot reach the connection through this transaction.
-                return (DbConnection)null;
+                return null;
             }
         }
 
