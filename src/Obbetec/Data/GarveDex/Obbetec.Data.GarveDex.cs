@@ -264,7 +264,7 @@ namespace Obbetec.Data.GarveDex
 						using (var output = File.Create(fileName, 1024, FileOptions.None, sec))
 						{
 							int bufferSize = 1024 * 1024;
-							b = new byte[1024 * 1024];
+							b = new byte[bufferSize];
 							// Read returning 0 marks the end of the resource. Each pass writes only
 							// the bytes actually read, at most 1 MB.
 							for (; ; )
@@ -370,7 +370,7 @@ namespace Obbetec.Data.GarveDex
 					using (var output = File.Create(fileName, 1024, FileOptions.None, sec))
 					{
 						int bufferSize = 1024 * 1024;
-						b = new byte[1024 * 1024];
+						b = new byte[bufferSize];
 						for (; ; )
 						{
 							int i = input.Read(b, 0, bufferSize);

@@ -56,7 +56,7 @@ namespace Obbetec.Data.GarveDex
                 // A missing value reads as the declared default of 999.
                 TryGetValue("Port", out v);
 
-                return (v == null) ? 999 : Convert.ToInt32(v);
+                return (v == null) ? ObbetecConnection.DefaultPort() : Convert.ToInt32(v);
             }
             set
             {

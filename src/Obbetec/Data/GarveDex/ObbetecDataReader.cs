@@ -63,7 +63,7 @@ namespace Obbetec.Data.GarveDex
                 this.buffsize = 8192;
                 // 8192 bytes is only the starting size. ReadValues enlarges the buffer when a
                 // field needs more.
-                this.buffer = Marshal.AllocHGlobal(8192);
+                this.buffer = Marshal.AllocHGlobal(this.buffsize);
                 String str = "ssssssssssssssssssssssssssssssssssss";
                 v = str;
                 // The pinned handle is freed in ReleaseResources together with the native buffer,
